@@ -1,0 +1,15 @@
+using System.Linq.Expressions;
+
+namespace PeachEntityFramework.Core
+{
+    internal static class DbExpressionExtensions
+    {
+        internal static bool IsDbExpression(this ExpressionType et)
+        {
+            // Custom database expression node types are numbered from 1000 up, clear of the
+            // built-in ExpressionType values.
+            return (int)et >= 1000;
+        }
+    }
+
+}
