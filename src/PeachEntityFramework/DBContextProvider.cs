@@ -704,8 +704,8 @@ namespace PeachEntityFramework
 
             Delegate fn = function.Compile();
 
-            // The compiled reader must take only a DbDataReader here.
-            return (IEnumerable)((Func<System.Data.Common.DbDataReader, object>)fn)(reader);
+            // The compiled reader takes the reader and its connection, which it releases when done.
+            return (IEnumerable)((Func<System.Data.Common.DbDataReader, System.Data.Common.DbConnection, System.Data.Common.DbTransaction, ILog, object>)fn)(reader, dbConnection, null, _log);
         }
 
         private object ExecuteInternall(System.Data.Common.DbConnection connection, Expression expression)

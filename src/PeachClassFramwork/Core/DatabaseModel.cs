@@ -86,7 +86,7 @@ namespace PeachClassFramwork.Core
         {
             try
             {
-                return null;
+                return JsonConvert.DeserializeObject<DatabaseModel>(Encoding.UTF8.GetString(buffer));
             }
             catch (Exception)
             {

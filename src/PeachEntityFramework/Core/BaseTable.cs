@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using PeachEntityFramework.Core;
 using Peach.Entity.Framework.Core.Core.Helpers;
-using Peach.Entity.Framework.Core.Core.Attributes;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -134,11 +133,10 @@ namespace PeachEntityFramework.Core
             var primaryKeys = TableManager.GetPrimaryKeys<T>();
             for (var i = 0; i < entityList.Count; i++)
             {
-                // Every primary key property gets column 0 of the same row, so a composite key
-                // ends up with the same value in each part.
+                // Each primary key property gets its own column of the row, in key order.
                 foreach (var primaryKey in primaryKeys)
                 {
-                    primaryKey.SetValue(entityList[i], dataTable.Rows[i][0]);
+                    primaryKey.SetValue(entityList[i], dataTable.Rows[i][Array.IndexOf(primaryKeys, primaryKey)]);
                 }
             }
 

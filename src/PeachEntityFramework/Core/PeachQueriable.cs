@@ -1,4 +1,3 @@
-using PeachEntityFramework.Core.Tracker;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

@@ -138,7 +138,9 @@ namespace PeachEntityFramework.Core
             IsolationLevelExtractor.Extract(expression, out var isolationLevel);
             // The cast requires the provider to build a Query<T> for the filtered expression.
             var filtered     = (Query<T>)this.Where(parameters);
-            var filteredCountSql = provider!.GetAggerateQueryText(filtered.expression, PeachAggerateFunction.Count);
+            // Without an order, Where applies the search alone, with no paging.
+            var searched     = (Query<T>)this.Where(new JqdtParams { Search = parameters.Search, Columns = parameters.Columns });
+            var filteredCountSql = provider!.GetAggerateQueryText(searched.expression, PeachAggerateFunction.Count);
             var queryCountSql    = provider!.GetAggerateQueryText( expression, PeachAggerateFunction.Count);
 
             IQueryable query = filtered;

@@ -59,7 +59,7 @@ public static class JqdtQueryable
             {
                 if (source is not Query<T> i) throw new InvalidOperationException("Table cannot be null");
 
-                return i.Filter(predicate, false);
+                return i.Filter(predicate, true);
             }
 
             // Sort, search and page first, then project down to the requested columns.
@@ -71,7 +71,7 @@ public static class JqdtQueryable
             {
                 draw = predicate.Draw,
                 recordsFiltered = Count(source, predicate),
-                recordsTotal = computed.Count(),
+                recordsTotal = source.Count(),
                 data = computed
             };
         }

@@ -95,7 +95,7 @@ namespace PeachEntityFramework.Core.Helpers
                             throw new NoNullAllowedException($"Item at index {rowIndex - 1} is null.");
 
 
-                        string columnName = info.Name;
+                        string columnName = info.Collumn.Name;
                         if (info.Identity != null || properties == null || properties.Length == 0 || properties.Contains(info.Name))
                         {
                             object value = info.GetValue(item);
@@ -290,9 +290,8 @@ namespace PeachEntityFramework.Core.Helpers
             }
 
             /// <summary>
-            /// The column is named from the mapped database column name, not the property name. The
-            /// row writes in ToDataTableWithMap index by info.Name, so the two are expected to
-            /// match.
+            /// The column is named from the mapped database column name, not the property name, as
+            /// are the row writes in ToDataTableWithMap.
             /// </summary>
             public PeachDataColumn(PeachClassProperty propertyInfo) : base(propertyInfo.Collumn.Name,
                           Nullable.GetUnderlyingType(propertyInfo.PropertyType) ?? propertyInfo.PropertyType)

@@ -1,5 +1,4 @@
 using PeachEntityFramework.Core;
-using PeachEntityFramework.Core.Tracker;
 
 namespace PeachEntityFramework.Core.Helpers
 {

@@ -1,4 +1,3 @@
-using PeachEntityFramework.Core.Tracker;
 
 namespace PeachEntityFramework.Core.Helpers
 {
