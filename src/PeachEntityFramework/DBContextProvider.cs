@@ -741,7 +741,7 @@ namespace PeachEntityFramework
                     new Expression[] { cParam, cCommandtext, pParamNames, pParamValues, function, Expression.Constant(isolationLevel, typeof(System.Data.IsolationLevel?)) }
                 );
 
-                Expression converted = Expression.Convert(mthd, expression.Type);
+                Expression converted = Expression.Convert(mthd, lambda.ReturnType);
                 return Expression.Lambda(lambda.Type, converted, lambda.Parameters).Compile();
             }
             else

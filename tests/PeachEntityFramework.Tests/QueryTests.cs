@@ -1,18 +1,162 @@
 using System.Data;
+using System.Linq.Dynamic.Core;
 using System.Linq.Expressions;
 using PeachEntityFramework.Core;
 
 namespace PeachEntityFramework.Tests;
 
+public class PersonCard
+{
+    public string Title { get; set; }
+    public bool IsAdmin { get; set; }
+}
+
 public class QueryTests : DbTest
 {
     [Fact]
-    public void Smoke()
+    public void WhereSelectOrderAndPage()
     {
-        var all = Db.People.ToList();
-        Assert.Equal(5, all.Count);
         var adults = Db.People.Where(p => p.Age >= 18 && p.Name.Contains("e")).OrderBy(p => p.Name).Select(p => new { p.Name, p.Role }).ToList();
         Assert.Equal(new[] { "Dee", "Eve" }, adults.Select(a => a.Name));
+        Assert.Equal(new[] { Role.Admin, Role.User }, adults.Select(a => a.Role));
+
+        var page = Db.People.OrderByDescending(p => p.Active).ThenBy(p => p.Age).Skip(1).Take(2).ToList();
+        Assert.Equal(new[] { "Ann", "Cid" }, page.Select(p => p.Name));
+        Assert.Equal(new[] { "Cid", "Eve" }, Db.People.OrderBy(p => p.Age).Skip(3).Select(p => p.Name).ToList());
+
+        var cards = Db.People.Where(p => p.Role == Role.Admin).OrderBy(p => p.Id).Select(p => new PersonCard { Title = p.Name + "!", IsAdmin = p.Active }).ToList();
+        Assert.Equal(new[] { "Ann!", "Dee!" }, cards.Select(c => c.Title));
+        Assert.All(cards, c => Assert.True(c.IsAdmin));
+
+        var dynamic = Db.People.Where(p => p.Id == 3).Select("new (Name, Age)").ToDynamicList();
+        Assert.Equal("Cid", (string)dynamic[0].Name);
+        Assert.Equal(45, (int)dynamic[0].Age);
+    }
+
+    [Fact]
+    public void EntitiesReadBackTheirColumns()
+    {
+        var bob = Db.People.Single(p => p.Name == "Bob");
+        Assert.Equal((2, 17, false, Role.User, (int?)null, (string)null), (bob.Id, bob.Age, bob.Active, bob.Role, bob.Score, bob.Nick));
+        Assert.True(bob.Created > DateTime.MinValue);
+        Assert.Equal(5, Db.People.First(p => p.Score != null && p.Nick.StartsWith("a")).Score);
+        Assert.Null(Db.People.FirstOrDefault(p => p.Name.EndsWith("zz")));
+        Assert.Equal(new[] { "Bob", "Dee" }, Db.People.Where(p => p.Nick == null).Select(p => p.Name).ToList());
+        Assert.Equal(new[] { "Ann", "Dee" }, Db.People.Where(p => !(p.Role != Role.Admin) && p.Name.Equals(p.Name)).Select(p => p.Name).ToList());
+        Assert.Throws<PeachSqlException>(() => Db.People.Single(p => p.Age > 18));
+    }
+
+    [Fact]
+    public void AggregatesCountsAndQuantifiers()
+    {
         Assert.Equal(5, Db.People.Count());
+        Assert.Equal(3L, Db.People.LongCount(p => p.Active));
+        Assert.Equal(174, Db.People.Sum(p => p.Age));
+        Assert.Equal(17, Db.People.Min(p => p.Age));
+        Assert.Equal(60, Db.People.Select(p => p.Age).Max());
+        Assert.Equal(34.8, Db.People.Average(p => p.Age), 3);
+        Assert.True(Db.People.Any(p => p.Age > 50));
+        Assert.False(Db.People.All(p => p.Age > 17));
+        Assert.True(Db.People.Any());
+        Assert.Equal(2, Db.People.Select(p => p.Role).Distinct().Count());
+        Assert.Equal(new[] { Role.User, Role.Admin }, Db.People.Select(p => p.Role).Distinct().OrderBy(r => r).ToList());
+    }
+
+    [Fact]
+    public void ContainsGroupByAndJoin()
+    {
+        var ids = new List<int> { 1, 4, 9 };
+        Assert.Equal(new[] { "Ann", "Dee" }, Db.People.Where(p => ids.Contains(p.Id)).Select(p => p.Name).ToList());
+        Assert.Equal(new[] { "Ann", "Cid" }, Db.People.Where(p => Db.Orders.Select(o => o.PersonId).Contains(p.Id)).Select(p => p.Name).ToList());
+        Assert.True(Db.People.Select(p => p.Id).Contains(5));
+        Assert.Equal(new[] { "Bob", "Dee", "Eve" }, Db.People.Where(p => !Db.Orders.Any(o => o.PersonId == p.Id)).Select(p => p.Name).ToList());
+
+        var groups = Db.People.GroupBy(p => p.Role).Select(g => new { Role = g.Key, Count = g.Count(), Oldest = g.Max(p => p.Age), Total = g.Sum(p => p.Age) })
+            .OrderBy(g => g.Role).ToList();
+        Assert.Equal(new[] { (Role.User, 3, 60, 122), (Role.Admin, 2, 30, 52) }, groups.Select(g => (g.Role, g.Count, g.Oldest, g.Total)));
+        var busy = Db.Orders.GroupBy(o => o.PersonId, (id, orders) => new { id, Sum = orders.Sum(o => o.Amount) }).Where(g => g.Sum > 10).ToList();
+        Assert.Equal((1, 30.50m), (busy.Single().id, busy.Single().Sum));
+
+        var joined = Db.People.Join(Db.Orders, p => p.Id, o => o.PersonId, (p, o) => new { p.Name, o.Amount }).OrderBy(x => x.Amount).ToList();
+        Assert.Equal(new[] { ("Cid", 5.00m), ("Ann", 10.50m), ("Ann", 20.00m) }, joined.Select(j => (j.Name, j.Amount)));
+    }
+
+    [Fact]
+    public void ViewsAndAssociativeTables()
+    {
+        Assert.Equal(new[] { "Ann", "Cid", "Dee", "Eve" }, Db.Adults.OrderBy(a => a.Id).Select(a => a.Name).ToList());
+        Assert.Equal(2, Db.Tags.Count(t => t.Tag == "x"));
+        var tag = Db.Tags.Single(t => t.PersonId == 1 && t.Tag == "y");
+        Assert.Null(tag.Note);
+    }
+
+    [Fact]
+    public void QueryTextAndAggregateText()
+    {
+        var query = (Query<Person>)Db.People.Where(p => p.Name.Contains("e")).OrderBy(p => p.Id).Skip(1).Take(2);
+        var text = query.ToQueryText();
+        Assert.Equal("SELECT [t0].[person_id], [t0].[full_name], [t0].[age], [t0].[nick], [t0].[active], [t0].[role], [t0].[score], [t0].[created] FROM [people] AS [t0] "
+            + "WHERE ([t0].[full_name] LIKE '%' || @p0 || '%') ORDER BY [t0].[person_id] LIMIT @p2 OFFSET @p1;", text.CommandText);
+        Assert.Equal(new object[] { "e", 1, 2 }, text.Parameters.OrderBy(p => p.Name).Select(p => ((ConstantExpression)p.Value).Value));
+        Assert.Equal(text.CommandText, Db.GetQueryText(((IQueryable)query).Expression).ToString());
+
+        var filtered = Db.People.Where(p => p.Age > 20);
+        var countSql = Db.GetAggerateQueryText(filtered.Expression, PeachAggerateFunction.Count);
+        Assert.Equal("SELECT COUNT(*) FROM [people] AS [t0] WHERE ([t0].[age] > @p0);", countSql);
+        var anySql = Db.GetAggerateQueryText(filtered.Expression, PeachAggerateFunction.Any);
+        Assert.Equal("SELECT EXISTS(SELECT 1 FROM [people] AS [t0] WHERE ([t0].[age] > @p0)) AS [value];", anySql);
+        var parameters = Db.GetQueryText(filtered.Expression).Parameters;
+        Assert.Equal(4L, Convert.ToInt64(ReadScalar(countSql, parameters)));
+        Assert.Equal(1L, Convert.ToInt64(ReadScalar(anySql, parameters)));
+        Assert.Equal(4, filtered.Count());
+
+        Assert.Equal("Table(people)", Db.People.ToString());
+        Assert.Equal("View(adults)", Db.Adults.ToString());
+        Assert.Contains(".Where(p => (p.Age > 20))", filtered.ToString());
+    }
+
+    object ReadScalar(string sql, System.Collections.ObjectModel.ReadOnlyCollection<NamedValueExpression> parameters)
+    {
+        using var reader = Db.ExecuteQuery(sql, parameters);
+        reader.Read();
+        return reader.GetValue(0);
+    }
+
+    [Fact]
+    public void IsolationLevelAndTableReadingGiveTheSameRows()
+    {
+        var expected = Db.People.OrderBy(p => p.Id).Select(p => p.Name).ToList();
+        var isolated = Db.People.SetIsolationLevel(IsolationLevel.Serializable).OrderBy(p => p.Id).Select(p => p.Name);
+        Assert.Equal(expected, isolated.ToList());
+        try
+        {
+            Db.UseTableReading(true);
+            Assert.Equal(expected, Db.People.OrderBy(p => p.Id).Select(p => p.Name).ToList());
+            Assert.Equal(expected, isolated.ToList());
+        }
+        finally
+        {
+            Db.UseTableReading(false);
+        }
+    }
+
+    [Fact]
+    public void CompiledQueryRunsWithOtherValues()
+    {
+        Expression<Func<int, string, IEnumerable<Person>>> older = (age, letter) => Db.People.Where(p => p.Age > age && p.Name.Contains(letter));
+        var compiled = (Func<int, string, IEnumerable<Person>>)Db.Execute(older);
+        Assert.Equal(new[] { "Cid", "Eve" }, compiled(40, "").Select(p => p.Name));
+        Assert.Equal(new[] { "Eve" }, compiled(20, "v").Select(p => p.Name));
+        Expression<Func<int, int>> count = age => Db.People.Count(p => p.Age > age);
+        var counter = (Func<int, int>)Db.Execute(count);
+        Assert.Equal((2, 4), (counter(40), counter(18)));
+    }
+
+    [Fact]
+    public void UntranslatableOperatorsNameThemselves()
+    {
+        Assert.Contains("'Reverse'", Assert.Throws<NotSupportedException>(() => Db.People.Reverse().ToList()).Message);
+        Assert.Contains("'PadLeft'", Assert.Throws<NotSupportedException>(() => Db.People.Where(p => p.Name.PadLeft(3) == "Ann").ToList()).Message);
+        Assert.Contains("group", Assert.Throws<NotSupportedException>(() => Db.People.GroupBy(p => p.Role).ToList()).Message);
     }
 }

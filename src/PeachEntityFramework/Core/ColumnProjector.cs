@@ -53,6 +53,15 @@ namespace PeachEntityFramework.Core
             return new ColumnExpression(expression.Type, newAlias, columnName);
         }
 
+        /// <summary>
+        /// A nested projection (the elements of a group) is kept as it is: it is the key that ties
+        /// aggregates back to their group.
+        /// </summary>
+        protected override Expression VisitProjection(ProjectionExpression projection)
+        {
+            return projection;
+        }
+
         string GetUniqueColumnName(string name)
         {
             var baseName = name;

@@ -35,6 +35,14 @@ namespace PeachEntityFramework.Core
                 return base.Visit(exp);
             }
 
+            /// <summary>
+            /// The object an initializer creates stays in place; only its values are computed.
+            /// </summary>
+            protected override Expression VisitMemberInit(MemberInitExpression node)
+            {
+                return node.Update((NewExpression)base.VisitNew(node.NewExpression), Visit(node.Bindings, VisitMemberBinding));
+            }
+
             static Expression Evaluate(Expression e)
             {
                 if (e.NodeType == ExpressionType.Constant)

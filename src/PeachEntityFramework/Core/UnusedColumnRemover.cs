@@ -76,6 +76,17 @@ namespace PeachEntityFramework.Core
             return select;
         }
 
+        protected override Expression VisitJoin(JoinExpression join)
+        {
+            // the condition reads columns of both sides, so it is marked first
+            var condition = Visit(join.Condition);
+            var right = VisitSource(join.Right);
+            var left = VisitSource(join.Left);
+            if (left != join.Left || right != join.Right || condition != join.Condition)
+                return new JoinExpression(join.Type, join.Join, left, right, condition);
+            return join;
+        }
+
         protected override Expression VisitProjection(ProjectionExpression projection)
         {
             var projector = Visit(projection.Projector);
