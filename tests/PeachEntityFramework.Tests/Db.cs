@@ -49,7 +49,7 @@ public class TrackedPerson : EntityTracking
 public class Order
 {
     [DbColumn("order_id"), PrimaryKey, Identity("1", "1")] public int Id { get; set; }
-    [DbColumn("person_id")] public int PersonId { get; set; }
+    [DbColumn("person_id"), ForeignKey("people", "person_id")] public int PersonId { get; set; }
     [DbColumn("amount"), Decimal(10, 2)] public decimal Amount { get; set; }
 }
 

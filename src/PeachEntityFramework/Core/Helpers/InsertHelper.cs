@@ -82,12 +82,14 @@ namespace PeachEntityFramework.Core.Helpers
             var result = new DataTable();
             foreach (var key in keys)
                 result.Columns.Add(key.Name, Nullable.GetUnderlyingType(key.PropertyType) ?? key.PropertyType);
+            // the identity, and defaulted columns no row fills, are left to the database
+            var inserted = Columns(data).Where(c => c.SqlDefaultExpression == null || data.Rows.Cast<DataRow>().Any(r => !(r[c] is DBNull))).ToList();
+            foreach (var unused in data.Columns.OfType<DataTableHelper.PeachDataColumn>().Except(inserted).ToList())
+                data.Columns.Remove(unused);
+            var columns = Names(inserted.Select(c => c.ColumnName));
             provider.Write((connection, transaction, command) =>
             {
                 createTemporaryTable(connection, transaction, data);
-                var columns = Names(Columns(data)
-                    .Where(c => c.SqlDefaultExpression == null || data.Rows.Cast<DataRow>().Any(r => !(r[c] is DBNull)))
-                    .Select(c => c.ColumnName));
                 var sql = $"INSERT INTO {tableName} ({columns}) SELECT {columns} FROM {data.TableName} ORDER BY [RowID] DESC RETURNING {Names(keys.Select(k => k.Collumn.Name))}";
                 using (var insert = command(sql, Array.Empty<object>()))
                 using (var reader = insert.ExecuteReader())
