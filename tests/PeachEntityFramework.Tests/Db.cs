@@ -26,12 +26,15 @@ public class Person
     static Action<DBContextProvider, IEnumerable<Person>> Updated;
     internal static TaskCompletionSource<IEnumerable<Person>> InsertedSeen, UpdatedSeen;
 
-    internal static void WatchEvents()
+    /// <summary>
+    /// Catches the events of the rows named name; other tests' events may still be queued.
+    /// </summary>
+    internal static void WatchEvents(string name)
     {
         InsertedSeen = new TaskCompletionSource<IEnumerable<Person>>();
         UpdatedSeen = new TaskCompletionSource<IEnumerable<Person>>();
-        Inserted = (provider, rows) => InsertedSeen.TrySetResult(rows);
-        Updated = (provider, rows) => UpdatedSeen.TrySetResult(rows);
+        Inserted = (provider, rows) => { if (rows.Any(r => r.Name == name)) InsertedSeen.TrySetResult(rows); };
+        Updated = (provider, rows) => { if (rows.Any(r => r.Name == name)) UpdatedSeen.TrySetResult(rows); };
     }
 }
 

@@ -138,8 +138,8 @@ public class WriteTests : DbTest
     [Fact]
     public async Task InsertAndUpdateEventsFire()
     {
-        Person.WatchEvents();
-        var fay = Db.People.Add(NewPerson("Fay"));
+        Person.WatchEvents("Flo");
+        var fay = Db.People.Add(NewPerson("Flo"));
         Assert.Same(fay, (await Person.InsertedSeen.Task.WaitAsync(TimeSpan.FromSeconds(10))).Single());
         Db.People.Update(fay);
         Assert.Same(fay, (await Person.UpdatedSeen.Task.WaitAsync(TimeSpan.FromSeconds(10))).Single());

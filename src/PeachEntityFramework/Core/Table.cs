@@ -70,7 +70,7 @@ namespace PeachEntityFramework.Core
                 }
                 else
                 {
-                    property.SetValue(result, rows.Cast<object>().FirstOrDefault());
+                    property.SetValue(result, ((IEnumerable)rows).Cast<object>().FirstOrDefault());
                 }
             }
             return result;
