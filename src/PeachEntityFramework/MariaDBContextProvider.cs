@@ -157,7 +157,7 @@ namespace PeachEntityFramework
                 transaction.Commit();
                 return result;
             }
-            catch (Exception ex) when (!(ex is PeachDataException))
+            catch (Exception ex)
             {
                 throw new PeachSqlException(ex, "Database: " + connection.Database + "\n" + sql);
             }

@@ -63,6 +63,16 @@ public class QueryTests : DbTest
     }
 
     [Fact]
+    public void OperatorsAfterPagingKeepTheirMeaning()
+    {
+        Assert.Equal(new[] { "Dee", "Ann" }, Db.People.OrderBy(p => p.Age).Take(3).Where(p => p.Active).Select(p => p.Name).ToList());
+        Assert.Equal(3, Db.People.OrderBy(p => p.Age).Take(3).Count());
+        Assert.Equal(52, Db.People.OrderBy(p => p.Age).Skip(1).Take(2).Sum(p => p.Age));
+        Assert.Equal(new[] { "Cid", "Ann" }, Db.People.OrderBy(p => p.Age).Take(4).OrderByDescending(p => p.Age).Take(2).Select(p => p.Name).ToList());
+        Assert.Empty(Db.People.Where(p => new List<int>().Contains(p.Id)).ToList());
+    }
+
+    [Fact]
     public void ContainsGroupByAndJoin()
     {
         var ids = new List<int> { 1, 4, 9 };

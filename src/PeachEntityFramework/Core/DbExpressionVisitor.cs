@@ -15,19 +15,23 @@ namespace PeachEntityFramework.Core
         {
             if (exp == null)
                 return null;
-            switch ((DbExpressionType)exp.NodeType)
+            if (exp.NodeType.IsDbExpression())
             {
-                case DbExpressionType.Table: return VisitTable((TableExpression)exp);
-                case DbExpressionType.Column: return VisitColumn((ColumnExpression)exp);
-                case DbExpressionType.Select: return VisitSelect((SelectExpression)exp);
-                case DbExpressionType.Projection: return VisitProjection((ProjectionExpression)exp);
-                case DbExpressionType.Join: return VisitJoin((JoinExpression)exp);
-                case DbExpressionType.Aggregate: return VisitAggregate((AggregateExpression)exp);
-                case DbExpressionType.Scalar:
-                case DbExpressionType.Exists:
-                case DbExpressionType.In: return VisitSubquery((SubqueryExpression)exp);
-                case DbExpressionType.AggregateSubquery: return VisitAggregateSubquery((AggregateSubqueryExpression)exp);
-                case DbExpressionType.NamedValue: return VisitNamedValue((NamedValueExpression)exp);
+                switch ((DbExpressionType)exp.NodeType)
+                {
+                    case DbExpressionType.Table: return VisitTable((TableExpression)exp);
+                    case DbExpressionType.Column: return VisitColumn((ColumnExpression)exp);
+                    case DbExpressionType.Select: return VisitSelect((SelectExpression)exp);
+                    case DbExpressionType.Projection: return VisitProjection((ProjectionExpression)exp);
+                    case DbExpressionType.Join: return VisitJoin((JoinExpression)exp);
+                    case DbExpressionType.Aggregate: return VisitAggregate((AggregateExpression)exp);
+                    case DbExpressionType.Scalar:
+                    case DbExpressionType.Exists:
+                    case DbExpressionType.In: return VisitSubquery((SubqueryExpression)exp);
+                    case DbExpressionType.AggregateSubquery: return VisitAggregateSubquery((AggregateSubqueryExpression)exp);
+                    case DbExpressionType.NamedValue: return VisitNamedValue((NamedValueExpression)exp);
+                    default: throw new NotSupportedException($"The database node '{(DbExpressionType)exp.NodeType}' is not supported");
+                }
             }
             switch (exp)
             {

@@ -14,7 +14,6 @@ namespace PeachEntityFramework.Core
     /// </summary>
     internal class QueryBinder : DbExpressionVisitor
     {
-        readonly QueryProvider provider;
         readonly Dictionary<ParameterExpression, Expression> map = new Dictionary<ParameterExpression, Expression>();
         readonly Dictionary<Expression, GroupByInfo> groupByMap = new Dictionary<Expression, GroupByInfo>();
         readonly Expression root;
@@ -22,9 +21,8 @@ namespace PeachEntityFramework.Core
         Expression currentGroupElement;
         int aliasCount;
 
-        QueryBinder(QueryProvider provider, Expression root)
+        QueryBinder(Expression root)
         {
-            this.provider = provider;
             this.root = root;
         }
 
@@ -33,7 +31,7 @@ namespace PeachEntityFramework.Core
             // A lambda body may come as a conversion to the declared result type.
             while (expression.NodeType == ExpressionType.Convert)
                 expression = ((UnaryExpression)expression).Operand;
-            return new QueryBinder(provider, expression).Visit(expression);
+            return new QueryBinder(expression).Visit(expression);
         }
 
         string NextAlias() => "t" + aliasCount++;
