@@ -138,6 +138,18 @@ public class QueryTests : DbTest
         var expected = Db.People.OrderBy(p => p.Id).Select(p => p.Name).ToList();
         var isolated = Db.People.SetIsolationLevel(IsolationLevel.Serializable).OrderBy(p => p.Id).Select(p => p.Name);
         Assert.Equal(expected, isolated.ToList());
+
+        // a row another connection has not committed is seen only when reading uncommitted
+        using (var other = Db.OpenConnection())
+        using (var pending = other.BeginTransaction())
+        {
+            var insert = other.CreateCommand();
+            insert.Transaction = pending;
+            insert.CommandText = "INSERT INTO [people] ([full_name], [age], [active], [role]) VALUES ('Pat', 1, 1, 0)";
+            insert.ExecuteNonQuery();
+            Assert.Equal(6, Db.People.SetIsolationLevel(IsolationLevel.ReadUncommitted).Count());
+            Assert.Equal(5, Db.People.SetIsolationLevel(IsolationLevel.ReadCommitted).Count());
+        }
         try
         {
             Db.UseTableReading(true);
