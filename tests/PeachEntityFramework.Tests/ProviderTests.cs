@@ -96,6 +96,10 @@ END");
         Assert.Equal(ConnectionState.Closed, connection.State);
         Db.WarmUp();
         await Db.WarmUpAsync();
+        Db.EnableManagedNetworkingOnWindows();
+        Assert.True(AppContext.TryGetSwitch("Switch.Microsoft.Data.SqlClient.UseManagedNetworkingOnWindows", out var managed) && managed);
+        Db.Timout = TimeSpan.FromSeconds(1);
+        Assert.Contains("SLEEP", Assert.Throws<PeachSqlException>(() => Db.ExecuteNonQuery("SELECT SLEEP(5)")).SQLText);
 
         var bad = new MariaDBContextProvider("Bad", new StaticConnectionString("Server=127.0.0.1;Port=1;Database=peach_test;User ID=peach;Password=peach;Connection Timeout=2"));
         await Assert.ThrowsAnyAsync<MySqlException>(() => bad.WarmUpAsync());
