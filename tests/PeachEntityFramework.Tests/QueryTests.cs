@@ -106,7 +106,7 @@ public class QueryTests : DbTest
         var query = (Query<Person>)Db.People.Where(p => p.Name.Contains("e")).OrderBy(p => p.Id).Skip(1).Take(2);
         var text = query.ToQueryText();
         Assert.Equal("SELECT [t0].[person_id], [t0].[full_name], [t0].[age], [t0].[nick], [t0].[active], [t0].[role], [t0].[score], [t0].[created] FROM [people] AS [t0] "
-            + "WHERE ([t0].[full_name] LIKE '%' || @p0 || '%') ORDER BY [t0].[person_id] LIMIT @p2 OFFSET @p1;", text.CommandText);
+            + "WHERE ([t0].[full_name] LIKE '%' || REPLACE(REPLACE(REPLACE(@p0, '!', '!!'), '%', '!%'), '_', '!_') || '%' ESCAPE '!') ORDER BY [t0].[person_id] LIMIT @p2 OFFSET @p1;", text.CommandText);
         Assert.Equal(new object[] { "e", 1, 2 }, text.Parameters.OrderBy(p => p.Name).Select(p => ((ConstantExpression)p.Value).Value));
         Assert.Equal(text.CommandText, Db.GetQueryText(((IQueryable)query).Expression).ToString());
 
@@ -179,6 +179,74 @@ public class QueryTests : DbTest
     {
         Assert.Contains("'Reverse'", Assert.Throws<NotSupportedException>(() => Db.People.Reverse().ToList()).Message);
         Assert.Contains("'PadLeft'", Assert.Throws<NotSupportedException>(() => Db.People.Where(p => p.Name.PadLeft(3) == "Ann").ToList()).Message);
-        Assert.Contains("group", Assert.Throws<NotSupportedException>(() => Db.People.GroupBy(p => p.Role).ToList()).Message);
+        Assert.Contains("CROSS APPLY", Assert.Throws<NotSupportedException>(() =>
+            (from p in Db.People from o in Db.Orders.Where(o => o.PersonId == p.Id).Take(1) select o.Amount).ToList()).Message);
+    }
+
+    [Fact]
+    public void ArrayContainsIsAnIn()
+    {
+        var ids = new[] { 1, 4 };
+        Assert.Equal(new[] { "Ann", "Dee" }, Db.People.Where(p => ids.Contains(p.Id)).Select(p => p.Name).ToList());
+    }
+
+    [Fact]
+    public void NullableMembersAreANullCheckAndTheValue()
+    {
+        Assert.Equal(new[] { "Bob", "Dee" }, Db.People.Where(p => !p.Score.HasValue).Select(p => p.Name).ToList());
+        Assert.Equal(new[] { "Cid", "Eve" }, Db.People.Where(p => p.Score.Value > 5).Select(p => p.Name).ToList());
+    }
+
+    [Fact]
+    public void IntegerOperatorsAreBitwiseAndIntegerDivision()
+    {
+        Assert.Equal(new[] { "Bob", "Cid" }, Db.People.Where(p => (p.Age & 1) == 1).Select(p => p.Name).ToList());
+        Assert.Equal(new[] { "Bob", "Cid" }, Db.People.Where(p => (p.Age | 1) == p.Age).Select(p => p.Name).ToList());
+        Assert.Equal(new[] { "Ann", "Dee" }, Db.People.Where(p => p.Age / 20 == 1).Select(p => p.Name).ToList());
+        Assert.Equal(new[] { "Bob", "Cid" }, Db.People.Where(p => p.Active & p.Age > 40 | p.Name == "Bob").Select(p => p.Name).ToList());
+    }
+
+    [Fact]
+    public void SearchedValuesMatchOnlyThemselves()
+    {
+        Db.ExecuteNonQuery("INSERT INTO people (full_name, age, active, role) VALUES ('50%', 1, 1, 0), ('_x', 1, 1, 0), ('Hi!', 1, 1, 0)");
+        Assert.Equal(new[] { "50%" }, Db.People.Where(p => p.Name.Contains("%")).Select(p => p.Name).ToList());
+        Assert.Equal(new[] { "_x" }, Db.People.Where(p => p.Name.StartsWith("_")).Select(p => p.Name).ToList());
+        Assert.Equal(new[] { "Hi!" }, Db.People.Where(p => p.Name.EndsWith("!")).Select(p => p.Name).ToList());
+    }
+
+    [Fact]
+    public void GroupsCarryTheirElements()
+    {
+        var groups = Db.People.GroupBy(p => p.Role).ToList().OrderBy(g => g.Key).ToList();
+        Assert.Equal(new[] { "Bob", "Cid", "Eve" }, groups[0].Select(p => p.Name).OrderBy(n => n));
+        Assert.Equal(new[] { "Ann", "Dee" }, groups[1].Select(p => p.Name).OrderBy(n => n));
+        var named = Db.People.GroupBy(p => p.Role).Select(g => new { g.Key, Count = g.Count(), Names = g.Select(p => p.Name) }).OrderBy(g => g.Key).ToList();
+        Assert.Equal(new[] { "3:Bob,Cid,Eve", "2:Ann,Dee" }, named.Select(g => g.Count + ":" + string.Join(",", g.Names.OrderBy(n => n))));
+        var byScore = Db.People.GroupBy(p => p.Score, p => p.Name).ToList();
+        Assert.Equal(new[] { "Bob", "Dee" }, byScore.Single(g => g.Key == null).OrderBy(n => n));
+    }
+
+    [Fact]
+    public void NestedQueriesInAProjection()
+    {
+        var people = Db.People.OrderBy(p => p.Id).Select(p => new { p.Name, Orders = Db.Orders.Where(o => o.PersonId == p.Id) }).ToList();
+        Assert.Equal(new[] { "Ann:10.50,20.00", "Bob:", "Cid:5.00", "Dee:", "Eve:" }, people.Select(p => p.Name + ":" + string.Join(",", p.Orders.Select(o => o.Amount))));
+
+        var orders = Db.Orders.OrderBy(o => o.Id).Select(o => new { o.Amount, Name = Db.People.Where(p => p.Id == o.PersonId).Select(p => p.Name).FirstOrDefault() }).ToList();
+        Assert.Equal(new[] { "Ann", "Ann", "Cid" }, orders.Select(o => o.Name));
+        var firsts = Db.People.Where(p => p.Id <= 2).OrderBy(p => p.Id).Select(p => Db.Orders.Where(o => o.PersonId == p.Id).OrderByDescending(o => o.Amount).Select(o => o.Amount).FirstOrDefault()).ToList();
+        Assert.Equal(new[] { 20.00m, 0m }, firsts);
+    }
+
+    [Fact]
+    public void SelectManyAndOuterJoins()
+    {
+        var crossed = (from p in Db.People from o in Db.Orders where o.PersonId == p.Id select new { p.Name, o.Amount }).ToList();
+        Assert.Equal(new[] { "Ann 10.50", "Ann 20.00", "Cid 5.00" }, crossed.Select(x => x.Name + " " + x.Amount).OrderBy(x => x));
+        var applied = (from p in Db.People from o in Db.Orders.Where(o => o.PersonId == p.Id && o.Amount > 6) select new { p.Name, o.Amount }).ToList();
+        Assert.Equal(new[] { "Ann 10.50", "Ann 20.00" }, applied.Select(x => x.Name + " " + x.Amount).OrderBy(x => x));
+        var outer = (from p in Db.People join o in Db.Orders on p.Id equals o.PersonId into os from o in os.DefaultIfEmpty() select new { p.Name, Amount = (decimal?)o.Amount }).ToList();
+        Assert.Equal(new[] { "Ann 10.50", "Ann 20.00", "Bob ", "Cid 5.00", "Dee ", "Eve " }, outer.Select(x => x.Name + " " + x.Amount).OrderBy(x => x));
     }
 }

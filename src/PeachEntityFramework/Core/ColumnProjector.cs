@@ -37,29 +37,27 @@ namespace PeachEntityFramework.Core
                 return base.Visit(expression);
 
             if (expression is ColumnExpression column)
-            {
-                if (map.TryGetValue((column.Alias, column.Name), out var mapped))
-                    return mapped;
-                if (!existingAliases.Contains(column.Alias))
-                    return column;
-                var name = GetUniqueColumnName(column.Name);
-                columns.Add(new ColumnDeclaration(name, column));
-                mapped = new ColumnExpression(column.Type, newAlias, name);
-                map[(column.Alias, column.Name)] = mapped;
-                return mapped;
-            }
+                return VisitColumn(column);
             var columnName = GetUniqueColumnName("c" + columns.Count);
             columns.Add(new ColumnDeclaration(columnName, expression));
             return new ColumnExpression(expression.Type, newAlias, columnName);
         }
 
         /// <summary>
-        /// A nested projection (the elements of a group) is kept as it is: it is the key that ties
-        /// aggregates back to their group.
+        /// A column of an existing alias, here or inside a nested projection that refers to the
+        /// row outside it, is declared once and read under the new alias.
         /// </summary>
-        protected override Expression VisitProjection(ProjectionExpression projection)
+        protected override Expression VisitColumn(ColumnExpression column)
         {
-            return projection;
+            if (map.TryGetValue((column.Alias, column.Name), out var mapped))
+                return mapped;
+            if (!existingAliases.Contains(column.Alias))
+                return column;
+            var name = GetUniqueColumnName(column.Name);
+            columns.Add(new ColumnDeclaration(name, column));
+            mapped = new ColumnExpression(column.Type, newAlias, name);
+            map[(column.Alias, column.Name)] = mapped;
+            return mapped;
         }
 
         string GetUniqueColumnName(string name)

@@ -11,7 +11,23 @@ namespace PeachEntityFramework.Core
     {
         internal static Expression PartialEval(Expression expression, Func<Expression, bool> fnCanBeEvaluated)
         {
+            expression = new SpanContainsRewriter().Visit(expression);
             return new SubtreeEvaluator(new Nominator(fnCanBeEvaluated).Nominate(expression)).Visit(expression);
+        }
+
+        /// <summary>
+        /// C# 14 binds an array's Contains to MemoryExtensions.Contains over an implicit span, which
+        /// cannot be computed as a value; it becomes Enumerable.Contains over the array again.
+        /// </summary>
+        class SpanContainsRewriter : ExpressionVisitor
+        {
+            protected override Expression VisitMethodCall(MethodCallExpression m)
+            {
+                if (m.Method.DeclaringType == typeof(MemoryExtensions) && m.Method.Name == "Contains" && m.Arguments.Count == 2
+                    && m.Arguments[0] is MethodCallExpression { Method.Name: "op_Implicit", Arguments.Count: 1 } span)
+                    return Expression.Call(typeof(Enumerable), "Contains", new[] { m.Arguments[1].Type }, Visit(span.Arguments[0]), Visit(m.Arguments[1]));
+                return base.VisitMethodCall(m);
+            }
         }
 
         /// <summary>

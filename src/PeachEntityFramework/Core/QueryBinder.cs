@@ -73,8 +73,13 @@ namespace PeachEntityFramework.Core
                     case "ThenByDescending":
                         return BindThenBy(args[0], GetLambda(args[1]), OrderType.Descending);
                     case "Join":
+                    case "GroupJoin":
                         if (args.Count == 5)
-                            return BindJoin(m.Type, args[0], args[1], GetLambda(args[2]), GetLambda(args[3]), GetLambda(args[4]));
+                            return BindJoin(m.Type, args[0], args[1], GetLambda(args[2]), GetLambda(args[3]), GetLambda(args[4]), m.Method.Name == "GroupJoin");
+                        break;
+                    case "SelectMany":
+                        if (GetLambda(args[1]).Parameters.Count == 1 && args.Count <= 3)
+                            return BindSelectMany(m.Type, args[0], GetLambda(args[1]), args.Count == 3 ? GetLambda(args[2]) : null);
                         break;
                     case "GroupBy":
                         if (args.Count == 2)
@@ -174,7 +179,11 @@ namespace PeachEntityFramework.Core
             return new ProjectionExpression(new SelectExpression(resultType, alias, pc.Columns, projection.Source, null), pc.Projector);
         }
 
-        Expression BindJoin(Type resultType, Expression outerSource, Expression innerSource, LambdaExpression outerKey, LambdaExpression innerKey, LambdaExpression resultSelector)
+        /// <summary>
+        /// An inner join; in a GroupJoin the inner rows of each outer row are a nested sequence,
+        /// correlated to the outer row by the keys.
+        /// </summary>
+        Expression BindJoin(Type resultType, Expression outerSource, Expression innerSource, LambdaExpression outerKey, LambdaExpression innerKey, LambdaExpression resultSelector, bool isGroupJoin)
         {
             var outerProjection = VisitSequence(outerSource);
             var innerProjection = VisitSequence(innerSource);
@@ -183,12 +192,76 @@ namespace PeachEntityFramework.Core
             map[innerKey.Parameters[0]] = innerProjection.Projector;
             var innerKeyExpr = Visit(innerKey.Body);
             map[resultSelector.Parameters[0]] = outerProjection.Projector;
+            if (isGroupJoin)
+            {
+                var groupAlias = NextAlias();
+                var groupPC = ColumnProjector.ProjectColumns(innerProjection.Projector, groupAlias, innerProjection.Source.Alias);
+                map[resultSelector.Parameters[1]] = new ProjectionExpression(new SelectExpression(innerSource.Type, groupAlias, groupPC.Columns, innerProjection.Source,
+                    Expression.Equal(innerKeyExpr, outerKeyExpr)), groupPC.Projector);
+                var groupResult = Visit(resultSelector.Body);
+                var groupJoinAlias = NextAlias();
+                var groupJoinPC = ColumnProjector.ProjectColumns(groupResult, groupJoinAlias, outerProjection.Source.Alias);
+                return new ProjectionExpression(new SelectExpression(resultType, groupJoinAlias, groupJoinPC.Columns, outerProjection.Source, null), groupJoinPC.Projector);
+            }
             map[resultSelector.Parameters[1]] = innerProjection.Projector;
             var resultExpr = Visit(resultSelector.Body);
             var join = new JoinExpression(resultType, JoinType.InnerJoin, outerProjection.Source, innerProjection.Source, Expression.Equal(outerKeyExpr, innerKeyExpr));
             var alias = NextAlias();
             var pc = ColumnProjector.ProjectColumns(resultExpr, alias, outerProjection.Source.Alias, innerProjection.Source.Alias);
             return new ProjectionExpression(new SelectExpression(resultType, alias, pc.Columns, join, null), pc.Projector);
+        }
+
+        /// <summary>
+        /// A cross join; a collection read through DefaultIfEmpty is a left outer join. MariaDB has no
+        /// CROSS APPLY, so a collection that depends on the outer row through its Where is joined on that
+        /// condition.
+        /// </summary>
+        Expression BindSelectMany(Type resultType, Expression source, LambdaExpression collectionSelector, LambdaExpression resultSelector)
+        {
+            var projection = VisitSequence(source);
+            map[collectionSelector.Parameters[0]] = projection.Projector;
+            var collectionExpr = collectionSelector.Body;
+            bool isOuter = collectionExpr is MethodCallExpression { Method.Name: "DefaultIfEmpty", Arguments.Count: 1 };
+            if (isOuter)
+                collectionExpr = ((MethodCallExpression)collectionExpr).Arguments[0];
+            var collection = VisitSequence(collectionExpr);
+            var right = collection.Source;
+            Expression condition = null;
+            if (AliasReferenceFinder.Refers(right, projection.Source.Alias))
+            {
+                right = (SelectExpression)RedundantSubqueryRemover.Remove(right);
+                var terms = SplitAnd(right.Where).ToLookup(t => AliasReferenceFinder.Refers(t, projection.Source.Alias));
+                var mapper = new SourceColumnMapper(right);
+                condition = AndAll(terms[true].Select(mapper.Map).ToList());
+                right = new SelectExpression(right.Type, right.Alias, mapper.Columns, right.From, AndAll(terms[false]),
+                    right.OrderBy, right.GroupBy, right.IsDistinct, right.Skip, right.Take);
+                if (right.Skip != null || right.Take != null || right.IsDistinct || right.GroupBy.Count > 0 || AliasReferenceFinder.Refers(right, projection.Source.Alias))
+                    throw new NotSupportedException("A SelectMany whose collection depends on the outer row other than through its Where (CROSS APPLY) is not supported");
+            }
+            var join = new JoinExpression(resultType, isOuter ? JoinType.LeftOuter : condition != null ? JoinType.InnerJoin : JoinType.CrossJoin,
+                projection.Source, right, isOuter ? condition ?? Expression.Constant(true) : condition);
+            var resultExpr = collection.Projector;
+            if (resultSelector != null)
+            {
+                map[resultSelector.Parameters[0]] = projection.Projector;
+                map[resultSelector.Parameters[1]] = collection.Projector;
+                resultExpr = Visit(resultSelector.Body);
+            }
+            var alias = NextAlias();
+            var pc = ColumnProjector.ProjectColumns(resultExpr, alias, projection.Source.Alias, collection.Source.Alias);
+            return new ProjectionExpression(new SelectExpression(resultType, alias, pc.Columns, join, null), pc.Projector);
+        }
+
+        static Expression AndAll(IEnumerable<Expression> terms)
+        {
+            return terms.Aggregate((Expression)null, (a, b) => a == null ? b : Expression.AndAlso(a, b));
+        }
+
+        static IEnumerable<Expression> SplitAnd(Expression e)
+        {
+            if (e == null)
+                return Enumerable.Empty<Expression>();
+            return e.NodeType == ExpressionType.AndAlso ? SplitAnd(((BinaryExpression)e).Left).Concat(SplitAnd(((BinaryExpression)e).Right)) : new[] { e };
         }
 
         Expression BindOrderBy(Type resultType, Expression source, LambdaExpression orderSelector, OrderType orderType)
@@ -236,11 +309,22 @@ namespace PeachEntityFramework.Core
             var keyProjection = ColumnProjector.ProjectColumns(keyExpr, projection.Source.Alias, projection.Source.Alias);
             var groupExprs = keyProjection.Columns.Select(c => c.Expression).ToList();
 
-            // the elements of a group; aggregates over it are tied back to the group select
+            // the elements of a group: the source again, where its key is the group's; aggregates over
+            // it are tied back to the group select
+            var subqueryBasis = VisitSequence(source);
+            map[keySelector.Parameters[0]] = subqueryBasis.Projector;
+            var subqueryKey = ColumnProjector.ProjectColumns(Visit(keySelector.Body), subqueryBasis.Source.Alias, subqueryBasis.Source.Alias);
+            var correlation = subqueryKey.Columns.Select(c => c.Expression).Zip(groupExprs, KeysEqual).Aggregate(Expression.AndAlso);
+            var subqueryElement = subqueryBasis.Projector;
+            if (elementSelector != null)
+            {
+                map[elementSelector.Parameters[0]] = subqueryBasis.Projector;
+                subqueryElement = Visit(elementSelector.Body);
+            }
             var elementAlias = NextAlias();
-            var elementPC = ColumnProjector.ProjectColumns(elemExpr, elementAlias, projection.Source.Alias);
+            var elementPC = ColumnProjector.ProjectColumns(subqueryElement, elementAlias, subqueryBasis.Source.Alias);
             var elementSubquery = new ProjectionExpression(
-                new SelectExpression(TypeHelper.GetSequenceType(elemExpr.Type), elementAlias, elementPC.Columns, projection.Source, null), elementPC.Projector);
+                new SelectExpression(TypeHelper.GetSequenceType(elemExpr.Type), elementAlias, elementPC.Columns, subqueryBasis.Source, correlation), elementPC.Projector);
 
             var alias = NextAlias();
             var info = new GroupByInfo(alias, elemExpr);
@@ -264,8 +348,22 @@ namespace PeachEntityFramework.Core
             }
 
             var pc = ColumnProjector.ProjectColumns(resultExpr, alias, projection.Source.Alias);
+            // the grouping read back from this select ties its aggregates to it as well
+            if (resultSelector == null)
+                groupByMap[((NewExpression)pc.Projector).Arguments[1]] = info;
             return new ProjectionExpression(
                 new SelectExpression(TypeHelper.GetSequenceType(resultExpr.Type), alias, pc.Columns, projection.Source, null, null, groupExprs), pc.Projector);
+        }
+
+        /// <summary>
+        /// Keys that are both NULL belong to one group.
+        /// </summary>
+        static Expression KeysEqual(Expression a, Expression b)
+        {
+            var equal = Expression.Equal(a, b);
+            if (a.Type.IsValueType && Nullable.GetUnderlyingType(a.Type) == null)
+                return equal;
+            return Expression.OrElse(Expression.AndAlso(Expression.Equal(a, Expression.Constant(null, a.Type)), Expression.Equal(b, Expression.Constant(null, b.Type))), equal);
         }
 
         static AggregateType GetAggregateType(string methodName)
@@ -375,10 +473,12 @@ namespace PeachEntityFramework.Core
                 new SelectExpression(resultType, alias, pc.Columns, projection.Source, null, null, null, false, Visit(skip), Visit(take)), pc.Projector);
         }
 
+        /// <summary>
+        /// Inside another query, one value is a scalar subquery (NULL, so the default, when it has no
+        /// row); other results are a nested query read with the same operator.
+        /// </summary>
         Expression BindFirst(Expression source, LambdaExpression predicate, MethodInfo method, bool isRoot)
         {
-            if (!isRoot)
-                throw new NotSupportedException($"The query operator '{method.Name}' is only supported at the end of a query");
             var projection = VisitSequence(source);
             Expression where = null;
             if (predicate != null)
@@ -393,8 +493,10 @@ namespace PeachEntityFramework.Core
             var elementType = projection.Projector.Type;
             var p = Expression.Parameter(TypeHelper.GetSequenceType(elementType), "p");
             var gator = Expression.Lambda(Expression.Call(typeof(Enumerable), method.Name, new[] { elementType }, p), p);
-            return new ProjectionExpression(
-                new SelectExpression(TypeHelper.GetSequenceType(elementType), alias, pc.Columns, projection.Source, where, null, null, false, null, take), pc.Projector, gator);
+            var select = new SelectExpression(TypeHelper.GetSequenceType(elementType), alias, pc.Columns, projection.Source, where, null, null, false, null, take);
+            if (!isRoot && pc.Projector is ColumnExpression)
+                return new ScalarExpression(elementType, select);
+            return new ProjectionExpression(select, pc.Projector, gator);
         }
 
         Expression BindAnyAll(Expression source, MethodInfo method, LambdaExpression predicate, bool isRoot)
@@ -517,9 +619,76 @@ namespace PeachEntityFramework.Core
             return source == m.Expression ? m : Expression.MakeMemberAccess(source, m.Member);
         }
 
+        /// <summary>
+        /// A nested query given to an IQueryable&lt;T&gt; member is read as a sequence and converted.
+        /// </summary>
+        protected override Expression VisitNew(NewExpression nex)
+        {
+            var args = VisitExpressionList(nex.Arguments);
+            if (args == nex.Arguments)
+                return nex;
+            var parameters = nex.Constructor.GetParameters();
+            var converted = args.Select((a, i) => parameters[i].ParameterType.IsAssignableFrom(a.Type) ? a : Expression.Convert(a, parameters[i].ParameterType));
+            return nex.Members != null ? Expression.New(nex.Constructor, converted, nex.Members) : Expression.New(nex.Constructor, converted);
+        }
+
         static bool MembersMatch(MemberInfo a, MemberInfo b)
         {
             return a.Name == b.Name || a.Name == "get_" + b.Name || "get_" + a.Name == b.Name;
+        }
+
+        class AliasReferenceFinder : DbExpressionVisitor
+        {
+            readonly string alias;
+            bool found;
+
+            AliasReferenceFinder(string alias)
+            {
+                this.alias = alias;
+            }
+
+            internal static bool Refers(Expression expression, string alias)
+            {
+                var finder = new AliasReferenceFinder(alias);
+                finder.Visit(expression);
+                return finder.found;
+            }
+
+            protected override Expression VisitColumn(ColumnExpression column)
+            {
+                found |= column.Alias == alias;
+                return column;
+            }
+        }
+
+        /// <summary>
+        /// Reads the columns of a select's source through the select, declaring those it lacks.
+        /// </summary>
+        class SourceColumnMapper : DbExpressionVisitor
+        {
+            readonly SelectExpression select;
+            readonly HashSet<string> sourceAliases;
+
+            internal SourceColumnMapper(SelectExpression select)
+            {
+                this.select = select;
+                sourceAliases = AliasesProduced.Gather(select.From);
+                Columns = select.Columns.ToList();
+            }
+
+            internal List<ColumnDeclaration> Columns { get; }
+
+            internal Expression Map(Expression expression) => Visit(expression);
+
+            protected override Expression VisitColumn(ColumnExpression column)
+            {
+                if (!sourceAliases.Contains(column.Alias))
+                    return column;
+                var declaration = Columns.FirstOrDefault(d => d.Expression is ColumnExpression c && c.Alias == column.Alias && c.Name == column.Name);
+                if (declaration == null)
+                    Columns.Add(declaration = new ColumnDeclaration(column.Name + Columns.Count, column));
+                return new ColumnExpression(column.Type, select.Alias, declaration.Name);
+            }
         }
 
         class GroupByInfo

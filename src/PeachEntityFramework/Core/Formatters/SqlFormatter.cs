@@ -27,6 +27,14 @@ namespace PeachEntityFramework.Core.Formatters
             return e is ConstantExpression { Value: null };
         }
 
+        static bool IsBool(Expression e) => (Nullable.GetUnderlyingType(e.Type) ?? e.Type) == typeof(bool);
+
+        static bool IsInteger(Type type)
+        {
+            type = Nullable.GetUnderlyingType(type) ?? type;
+            return type.IsPrimitive && type != typeof(bool) && type != typeof(char) && type != typeof(float) && type != typeof(double);
+        }
+
         protected override Expression VisitSelect(SelectExpression select)
         {
             sb.Append("SELECT ");
@@ -243,9 +251,9 @@ namespace PeachEntityFramework.Core.Formatters
             string op;
             switch (b.NodeType)
             {
-                case ExpressionType.And:
+                case ExpressionType.And: op = IsBool(b.Left) ? "AND" : "&"; break;
                 case ExpressionType.AndAlso: op = "AND"; break;
-                case ExpressionType.Or:
+                case ExpressionType.Or: op = IsBool(b.Left) ? "OR" : "|"; break;
                 case ExpressionType.OrElse: op = "OR"; break;
                 case ExpressionType.Equal: op = "="; break;
                 case ExpressionType.NotEqual: op = "<>"; break;
@@ -259,7 +267,7 @@ namespace PeachEntityFramework.Core.Formatters
                 case ExpressionType.SubtractChecked: op = "-"; break;
                 case ExpressionType.Multiply:
                 case ExpressionType.MultiplyChecked: op = "*"; break;
-                case ExpressionType.Divide: op = "/"; break;
+                case ExpressionType.Divide: op = IsInteger(b.Type) ? "DIV" : "/"; break;
                 case ExpressionType.Modulo: op = "%"; break;
                 default: throw new NotSupportedException($"The operator '{b.NodeType}' is not supported");
             }
@@ -291,6 +299,8 @@ namespace PeachEntityFramework.Core.Formatters
                 return Function(m.Member.Name.ToUpperInvariant(), m.Expression);
             if (m.Member.Name == "Value" && Nullable.GetUnderlyingType(m.Expression.Type) != null)
                 return Visit(m.Expression);
+            if (m.Member.Name == "HasValue" && Nullable.GetUnderlyingType(m.Expression.Type) != null)
+                return VisitBinary(Expression.NotEqual(m.Expression, Expression.Constant(null, m.Expression.Type)));
             throw new NotSupportedException($"The member '{m.Member.Name}' is not supported");
         }
 
@@ -307,6 +317,9 @@ namespace PeachEntityFramework.Core.Formatters
             return args[0];
         }
 
+        /// <summary>
+        /// The searched value matches only itself: its %, _ and the escape character ! are escaped.
+        /// </summary>
         void Like(Expression value, Expression pattern, bool before, bool after)
         {
             sb.Append('(');
@@ -314,10 +327,12 @@ namespace PeachEntityFramework.Core.Formatters
             sb.Append(" LIKE ");
             if (before)
                 sb.Append("'%' || ");
+            sb.Append("REPLACE(REPLACE(REPLACE(");
             Visit(pattern);
+            sb.Append(", '!', '!!'), '%', '!%'), '_', '!_')");
             if (after)
                 sb.Append(" || '%'");
-            sb.Append(')');
+            sb.Append(" ESCAPE '!')");
         }
 
         protected override Expression VisitMethodCall(MethodCallExpression m)
