@@ -12,7 +12,8 @@ namespace PeachEntityFramework
 {
     /// <summary>
     /// The provider for MariaDB through MySqlConnector. The SQL this library writes quotes names
-    /// in brackets, so every connection is put in the MSSQL sql_mode as soon as it opens.
+    /// in brackets, so the MSSQL sql_mode is added to every connection's modes, strict mode among
+    /// them, as soon as it opens.
     /// </summary>
     public class MariaDBContextProvider : DBContextProvider
     {
@@ -50,7 +51,7 @@ namespace PeachEntityFramework
             if (e.CurrentState != ConnectionState.Open)
                 return;
             using var command = ((MySqlConnection)sender).CreateCommand();
-            command.CommandText = "SET SESSION sql_mode = 'MSSQL'";
+            command.CommandText = "SET SESSION sql_mode = CONCAT(@@SESSION.sql_mode, ',MSSQL')";
             command.ExecuteNonQuery();
         }
 
@@ -69,32 +70,32 @@ namespace PeachEntityFramework
             return new DeleteHelper<T>(this);
         }
 
+        protected override void CreateTemporaryTable(DbConnection dbConnection, DbTransaction dbTransaction, DataTable dataTable)
+        {
+            CreateTemporaryTable(dataTable, (text, values) => CreateCommand(dbConnection, dbTransaction, text, values));
+        }
+
         /// <summary>
         /// Creates a temporary table with the columns of dataTable, typed like the same columns of
         /// the table dataTable names, fills it with dataTable's rows, and gives dataTable the name
-        /// of the temporary table.
+        /// of the temporary table. A defaulted column a row leaves empty takes the column's default,
+        /// which the temporary table keeps.
         /// </summary>
-        protected override void CreateTemporaryTable(DbConnection dbConnection, DbTransaction dbTransaction, DataTable dataTable)
+        internal void CreateTemporaryTable(DataTable dataTable, Func<string, IEnumerable<object>, DbCommand> command)
         {
-            var columns = dataTable.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+            var columns = dataTable.Columns.Cast<DataColumn>().ToList();
             var tempName = "[tmp_" + Guid.NewGuid().ToString("N") + "]";
-            var select = string.Join(", ", columns.Select(c => c == "RowID" ? "0 AS [RowID]" : "[" + c + "]"));
-            using (var command = dbConnection.CreateCommand())
+            var select = string.Join(", ", columns.Select(c => c.ColumnName == "RowID" ? "0 AS [RowID]" : "[" + c.ColumnName + "]"));
+            using (var create = command($"CREATE TEMPORARY TABLE {tempName} AS SELECT {select} FROM {dataTable.TableName} LIMIT 0", Array.Empty<object>()))
+                create.ExecuteNonQuery();
+            foreach (DataRow row in dataTable.Rows)
             {
-                command.Transaction = dbTransaction;
-                command.CommandTimeout = (int)Timout.TotalSeconds;
-                command.CommandText = $"CREATE TEMPORARY TABLE {tempName} AS SELECT {select} FROM {dataTable.TableName} LIMIT 0";
-                Log?.WriteLine(command.CommandText);
-                command.ExecuteNonQuery();
-                command.CommandText = $"INSERT INTO {tempName} ({string.Join(", ", columns.Select(c => "[" + c + "]"))}) VALUES ({string.Join(", ", columns.Select((c, i) => "@p" + i))})";
-                Log?.WriteLine(command.CommandText);
-                foreach (DataRow row in dataTable.Rows)
-                {
-                    command.Parameters.Clear();
-                    for (int i = 0; i < columns.Count; i++)
-                        command.Parameters.Add(CreateParameter("p" + i, row[i]));
-                    command.ExecuteNonQuery();
-                }
+                bool Defaulted(DataColumn c) => row[c] is DBNull && c is DataTableHelper.PeachDataColumn { SqlDefaultExpression: not null };
+                int i = 0;
+                var values = columns.Select(c => Defaulted(c) ? "DEFAULT" : "@p" + i++);
+                var sql = $"INSERT INTO {tempName} ({string.Join(", ", columns.Select(c => "[" + c.ColumnName + "]"))}) VALUES ({string.Join(", ", values)})";
+                using var insert = command(sql, columns.Where(c => !Defaulted(c)).Select(c => row[c]));
+                insert.ExecuteNonQuery();
             }
             dataTable.TableName = tempName;
         }
@@ -143,15 +144,7 @@ namespace PeachEntityFramework
                 DbCommand Command(string text, IEnumerable<object> values)
                 {
                     sql = text;
-                    Log?.WriteLine(text);
-                    var command = connection.CreateCommand();
-                    command.Transaction = transaction;
-                    command.CommandTimeout = (int)Timout.TotalSeconds;
-                    command.CommandText = text;
-                    int i = 0;
-                    foreach (var value in values)
-                        command.Parameters.Add(CreateParameter("p" + i++, value));
-                    return command;
+                    return CreateCommand(connection, transaction, text, values);
                 }
                 var result = work(connection, transaction, Command);
                 transaction.Commit();
@@ -165,6 +158,22 @@ namespace PeachEntityFramework
             {
                 CloseConnection(connection);
             }
+        }
+
+        /// <summary>
+        /// A command in the transaction, its values as the parameters @p0, @p1, ...
+        /// </summary>
+        DbCommand CreateCommand(DbConnection connection, DbTransaction transaction, string text, IEnumerable<object> values)
+        {
+            Log?.WriteLine(text);
+            var command = connection.CreateCommand();
+            command.Transaction = transaction;
+            command.CommandTimeout = (int)Timout.TotalSeconds;
+            command.CommandText = text;
+            int i = 0;
+            foreach (var value in values)
+                command.Parameters.Add(CreateParameter("p" + i++, value));
+            return command;
         }
     }
 }

@@ -58,6 +58,29 @@ public class WriteTests : DbTest
     }
 
     [Fact]
+    public void BulkInsertGivesEmptyDefaultedColumnsTheirDefault()
+    {
+        var people = new[] { NewPerson("Kim"), NewPerson("Lou") };
+        people[0].Created = new DateTime(2020, 1, 2);
+        Db.People.BulkInsert(people);
+        Assert.Equal(new DateTime(2020, 1, 2), Db.People.Get(people[0].Id).Created);
+        Assert.True(Db.People.Get(people[1].Id).Created > DateTime.Now.AddDays(-2));
+
+        var tooLong = NewPerson("Max");
+        tooLong.Nick = new string('n', 21);
+        Assert.Contains("INSERT INTO [tmp_", Assert.Throws<PeachSqlException>(() => Db.People.BulkInsert(new[] { tooLong })).SQLText);
+    }
+
+    [Fact]
+    public void StrictModeRejectsATooLongValue()
+    {
+        var ann = Db.People.Get(1);
+        ann.Nick = new string('n', 21);
+        Assert.Throws<PeachSqlException>(() => Db.People.UpdatePartial(ann, p => p.Nick));
+        Assert.Equal("a", Db.People.Get(1).Nick);
+    }
+
+    [Fact]
     public void TwoPartKeysInsertUpdateAndRemove()
     {
         Db.Tags.Add(new PersonTag { PersonId = 2, Tag = "x", Note = "two" });

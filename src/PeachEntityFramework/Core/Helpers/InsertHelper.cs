@@ -16,9 +16,9 @@ namespace PeachEntityFramework.Core.Helpers
     {
         readonly MariaDBContextProvider provider;
         readonly bool identityInsert;
-        readonly Action<DbConnection, DbTransaction, DataTable> createTemporaryTable;
+        readonly Action<DataTable, Func<string, IEnumerable<object>, DbCommand>> createTemporaryTable;
 
-        internal InsertHelper(MariaDBContextProvider provider, bool identityInsert, Action<DbConnection, DbTransaction, DataTable> createTemporaryTable)
+        internal InsertHelper(MariaDBContextProvider provider, bool identityInsert, Action<DataTable, Func<string, IEnumerable<object>, DbCommand>> createTemporaryTable)
         {
             this.provider = provider;
             this.identityInsert = identityInsert;
@@ -89,7 +89,7 @@ namespace PeachEntityFramework.Core.Helpers
             var columns = Names(inserted.Select(c => c.ColumnName));
             provider.Write((connection, transaction, command) =>
             {
-                createTemporaryTable(connection, transaction, data);
+                createTemporaryTable(data, command);
                 var sql = $"INSERT INTO {tableName} ({columns}) SELECT {columns} FROM {data.TableName} ORDER BY [RowID] DESC RETURNING {Names(keys.Select(k => k.Collumn.Name))}";
                 using (var insert = command(sql, Array.Empty<object>()))
                 using (var reader = insert.ExecuteReader())
