@@ -232,7 +232,7 @@ namespace PeachEntityFramework.Core
                 right = (SelectExpression)RedundantSubqueryRemover.Remove(right);
                 var terms = SplitAnd(right.Where).ToLookup(t => AliasReferenceFinder.Refers(t, projection.Source.Alias));
                 var mapper = new SourceColumnMapper(right);
-                condition = AndAll(terms[true].Select(mapper.Map).ToList());
+                condition = AndAll(terms[true].Select(mapper.Map));
                 right = new SelectExpression(right.Type, right.Alias, mapper.Columns, right.From, AndAll(terms[false]),
                     right.OrderBy, right.GroupBy, right.IsDistinct, right.Skip, right.Take);
                 if (right.Skip != null || right.Take != null || right.IsDistinct || right.GroupBy.Count > 0 || AliasReferenceFinder.Refers(right, projection.Source.Alias))
