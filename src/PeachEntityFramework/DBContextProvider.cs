@@ -86,12 +86,12 @@ namespace PeachEntityFramework
             {
                 try
                 {
-                    // Open failures are swallowed; the connection is returned closed and the error
-                    // appears at the first command.
+                    // Open failures reach the caller as they are, as in WarmUpAsync.
                     connection.Open();
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
 
@@ -222,13 +222,13 @@ namespace PeachEntityFramework
                             command.Parameters.Add(paramValue);
                             // The parameter line is for tracing only; the value goes to the
                             // command through CreateParameter, never through this string.
-                            string paramExecString = $"@{paramValue.ParameterName} = '{p.Value}'";
+                            string paramExecString = $"@{paramValue.ParameterName} = '{ce.Value}'";
                             //print out datetime in custom format
                             if (paramValue.DbType == System.Data.DbType.DateTime2)
                             {
                                 // DateTime2 values are traced as, for example, '2024-01-31
                                 // 13:05:00' instead of the culture-dependent default text.
-                                paramExecString = $"@{paramValue.ParameterName} = '{p.Value:yyyy-MM-dd HH:mm:ss}'";
+                                paramExecString = $"@{paramValue.ParameterName} = '{ce.Value:yyyy-MM-dd HH:mm:ss}'";
                             }
                             _log?.WriteLine(paramExecString);
                         }
@@ -284,8 +284,8 @@ namespace PeachEntityFramework
                 }
                 catch (Exception ex)
                 {
-                    // No CloseConnection call on failure in this path, unlike the parameterized
-                    // overload.
+                    // On failure no reader holds the connection, so it is closed here.
+                    CloseConnection(connection);
                     querry = "Database: " + connection.Database + "\n" + querry;
                     throw new PeachSqlException(ex, querry);
                 }
@@ -324,6 +324,7 @@ namespace PeachEntityFramework
                 }
                 catch (Exception ex)
                 {
+                    CloseConnection(connection);
                     querry = "Database: " + connection.Database + "\n" + querry;
                     throw new PeachSqlException(ex, querry);
                 }
@@ -672,7 +673,16 @@ namespace PeachEntityFramework
         public override object Execute(System.Linq.Expressions.Expression expression)
         {
             var dbConnection = OpenConnection();
-            return ExecuteInternall(dbConnection, expression);
+            try
+            {
+                return ExecuteInternall(dbConnection, expression);
+            }
+            catch
+            {
+                // On success the rows' reader releases the connection; on failure nothing will.
+                CloseConnection(dbConnection);
+                throw;
+            }
         }
 
         public override QueryText GetQueryText(Expression expression)

@@ -1,3 +1,4 @@
+using PeachEntityFramework.ContextGenerator.Core.Attributes;
 using PeachEntityFramework.JQueryDataTables;
 
 namespace PeachEntityFramework.Tests;
@@ -6,6 +7,11 @@ public class NickSearch
 {
     public string Nick { get; set; }
     public int Age { get; set; }
+}
+
+public class Ticket
+{
+    [DbColumn("code")] public Guid Code { get; set; }
 }
 
 public class DataTablesTests : DbTest
@@ -71,6 +77,26 @@ public class DataTablesTests : DbTest
         var projected = Enumerable.Cast<object>(Db.People.Where(p => p.Id == 1).Select(request)).Single();
         Assert.Equal(30, projected.GetType().GetProperty("Age").GetValue(projected));
         Assert.Equal(("x", 0), (request.Value.Nick, request.Value.Age));
+    }
+
+    [Fact]
+    public void OrdersAndColumnSearchesAllApply()
+    {
+        var columns = new List<JqdtColumn>
+        {
+            new JqdtColumn { Data = "Active", Search = new JqdtColumnSearch() },
+            new JqdtColumn { Data = "Name", Searchable = true, Search = new JqdtColumnSearch() },
+            new JqdtColumn { Data = "Age", Searchable = true, Search = new JqdtColumnSearch { Value = "33" } },
+            new JqdtColumn { Data = "Role", Searchable = true, Search = new JqdtColumnSearch() }
+        };
+        var order = new List<JqdtColumnOrder> { new JqdtColumnOrder { Column = 0, Dir = JqdtColumnOrderDirection.Desc }, new JqdtColumnOrder { Column = 1, Dir = JqdtColumnOrderDirection.Desc } };
+        Assert.Equal(new[] { "Zed", "Leo", "Ed" }, Db.People.Where(new JqdtParams { Length = 3, Order = order, Columns = columns.Take(2).ToList() }).Select(p => p.Name).ToList());
+        Assert.Equal(1, Db.People.Count(new JqdtParams { Search = new JqdtColumnSearch { Value = "e" }, Columns = columns }));
+
+        var code = Guid.NewGuid();
+        var tickets = new[] { new Ticket { Code = code }, new Ticket { Code = Guid.NewGuid() } }.AsQueryable();
+        var byCode = new List<JqdtColumn> { new JqdtColumn { Data = "Code", Searchable = true, Search = new JqdtColumnSearch { Value = code.ToString() } } };
+        Assert.Equal(1, tickets.Count(new JqdtParams { Columns = byCode }));
     }
 
     [Fact]

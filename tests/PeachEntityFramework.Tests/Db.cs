@@ -1,3 +1,4 @@
+using Peach.Entity.Framework.Core;
 using PeachEntityFramework;
 using PeachEntityFramework.ContextGenerator.Core.Attributes;
 using PeachEntityFramework.Core;
@@ -73,7 +74,7 @@ public class PersonTag
 
 public class TestContext : MariaDBContextProvider
 {
-    public TestContext() : base("Default")
+    public TestContext(IDBContextConnectionString connectionStrings = null) : base("Default", connectionStrings)
     {
         People = InitializeTable<Person>();
         Tracked = InitializeTable<TrackedPerson>();

@@ -137,6 +137,9 @@ public class ModelTests
         Assert.Equal(SqlDbType.Int, TypeConvertor.ToSqlDbType(typeof(DayOfWeek)));
         Assert.Equal(DbType.Int64, TypeConvertor.ToDbType(typeof(long?)));
         Assert.Equal(typeof(decimal), TypeConvertor.ToNetType(SqlDbType.Money, "t"));
+        Assert.Equal(typeof(byte[]), TypeConvertor.ToNetType(SqlDbType.Timestamp, "t"));
+        Assert.Equal((DayOfWeek?)DayOfWeek.Friday, ValueConverter.ChangeType(5, typeof(DayOfWeek?)));
+        Assert.Equal((long?)5, ValueConverter.ChangeType(5, typeof(long?)));
         Assert.Equal(SqlDbType.NVarChar, TypeConvertor.ToSqlDbType(DbType.String));
         Assert.Equal("VarChar(MAX)", TypeConvertor.ToSqlDbTypeString(typeof(string)));
         Assert.Equal("Image", TypeConvertor.ToSqlDbTypeString(typeof(byte[])));

@@ -103,6 +103,7 @@ END");
 
         var bad = new MariaDBContextProvider("Bad", new StaticConnectionString("Server=127.0.0.1;Port=1;Database=peach_test;User ID=peach;Password=peach;Connection Timeout=2"));
         await Assert.ThrowsAnyAsync<MySqlException>(() => bad.WarmUpAsync());
+        Assert.ThrowsAny<MySqlException>(() => bad.OpenConnection());
     }
 
     [Fact]
@@ -113,6 +114,17 @@ END");
         Assert.IsType<MySqlException>(ex.InnerException);
         Assert.Contains("[nowhere]", Assert.Throws<PeachSqlException>(() => Db.ExecuteQuery("SELECT * FROM [nowhere]")).SQLText);
         Assert.Contains("[nowhere]", Assert.Throws<PeachSqlException>(() => Db.ExecuteDataSetQuery("SELECT * FROM [nowhere]")).SQLText);
+    }
+
+    [Fact]
+    public void FailedQueriesGiveTheirConnectionBack()
+    {
+        var oneConnection = new TestContext(new StaticConnectionString(DotNetConfigurationReader.Instance.GetConnectionString("Default") + ";Maximum Pool Size=1;Connection Timeout=2"));
+        oneConnection.ExecuteNonQuery("DROP TABLE [orders]");
+        Assert.Throws<PeachSqlException>(() => oneConnection.ExecuteQuery("SELECT * FROM [orders]"));
+        Assert.Throws<PeachSqlException>(() => oneConnection.ExecuteQuery("SELECT * FROM [orders]", 5));
+        Assert.Throws<PeachSqlException>(() => oneConnection.Orders.ToList());
+        Assert.Equal(new[] { "Ann" }, oneConnection.People.Where(p => p.Id == 1).Select(p => p.Name).ToList());
     }
 }
 

@@ -123,7 +123,8 @@ namespace PeachEntityFramework.ContextGenerator
             _DbTypeList.Add(a);
             a = new DbTypeMapEntry(typeof(string), DbType.AnsiString, SqlDbType.Char);
             _DbTypeList.Add(a);
-            a = new DbTypeMapEntry(typeof(DateTime), DbType.DateTime, SqlDbType.Timestamp);
+            // A timestamp is a row version: eight bytes, not a date.
+            a = new DbTypeMapEntry(typeof(byte[]), DbType.Binary, SqlDbType.Timestamp);
             _DbTypeList.Add(a);
 
         }
@@ -138,7 +139,7 @@ namespace PeachEntityFramework.ContextGenerator
 
         /// <summary>
         /// Mappings do not round-trip: a SmallDateTime column gives DateTime, and DateTime converts
-        /// back to DateTime2. Timestamp columns become DateTime and Money becomes decimal.
+        /// back to DateTime2. Timestamp columns become byte[] and Money becomes decimal.
         /// </summary>
         public static Type ToNetType(SqlDbType sqlDbType, string tableName) => Find(sqlDbType, tableName).Type;
 

@@ -97,10 +97,12 @@ public static class JqdtQueryable
                 var orderString = $"{fieldName} {jqdtColumnOrder.Dir}";
                 try
                 {
-                    // ColumnName maps the request name onto a real public property, so only
-                    // declared property names enter the dynamic ordering string; an unknown name
-                    // throws.
-                    source = source.OrderBy($"{ColumnName(typeof(T), fieldName)} {jqdtColumnOrder.Dir}");
+                    // ColumnName maps the request name onto a real public property and the
+                    // direction is one of two keywords, so only declared property names enter the
+                    // dynamic ordering string; an unknown name throws. Each later order breaks the
+                    // ties of the ones before it.
+                    var ordering = $"{ColumnName(typeof(T), fieldName)} {(jqdtColumnOrder.Dir == JqdtColumnOrderDirection.Desc ? "desc" : "asc")}";
+                    source = jqdtColumnOrder == predicate.Order[0] ? source.OrderBy(ordering) : ((IOrderedQueryable<T>)source).ThenBy(ordering);
                 }
                 catch (Exception ex)
                 {
@@ -186,27 +188,27 @@ public static class JqdtQueryable
                             // @n always lines up with values[n].
                             values.Add(searchValue);
                         }
-                        catch (OverflowException)
+                        catch (Exception ex) when (ex is OverflowException or FormatException or InvalidCastException)
                         {
                         }
                 }
 
-                // A FormatException from either conversion skips the rest of this property,
-                // including its column filter.
+                // A global search value that doesn't convert adds no condition for this property;
+                // a column search value that doesn't convert skips its column filter.
                 if (column != null && !string.IsNullOrWhiteSpace(column.Search.Value))
                 {
                     var value = column.Search.Value;
                     var method = "Contains";
                     if (!column.Search.Contains) method = "Equals";
 
-                    var typedValue = type == typeof(string) ? value : Convert.ChangeType(value, type);
+                    var typedValue = type == typeof(string) ? value : type == typeof(Guid) ? Guid.Parse(value) : Convert.ChangeType(value, type);
                     filtersAnd.Add(type == typeof(string)
                         ? $"({memberInfo.Name}.{method}(@{values.Count}))"
                         : $"({memberInfo.Name} == @{values.Count})");
                     values.Add(typedValue);
                 }
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException or InvalidCastException)
             {
             }
         }
@@ -341,14 +343,14 @@ public static class JqdtQueryable
         }
 
         /// <summary>
-        /// Example: {Name: string, Id: int} gives "Name;String;Id;Int32;". The key follows
-        /// dictionary order and uses the short type name.
+        /// Example: {Name: string, Id: int} gives "Name;System.String;Id;System.Int32;". The key
+        /// follows dictionary order and uses the full type name, type arguments included.
         /// </summary>
         private static string GetTypeKey(Dictionary<string, Type> fields)
         {
             var key = string.Empty;
             foreach (var field in fields)
-                key += field.Key + ";" + field.Value.Name + ";";
+                key += field.Key + ";" + field.Value + ";";
 
             return key;
         }

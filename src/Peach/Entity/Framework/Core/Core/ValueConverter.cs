@@ -6,6 +6,8 @@ public static class ValueConverter
 {
     public static object ChangeType(object value, Type conversionType)
     {
+        // A nullable target takes the value as its underlying type, which boxes the same way.
+        conversionType = Nullable.GetUnderlyingType(conversionType) ?? conversionType;
         // Convert.ChangeType cannot produce enums; Enum.ToObject takes the integral stored value.
         if (conversionType.IsEnum)
         {
