@@ -28,13 +28,14 @@ public class Person
     internal static TaskCompletionSource<IEnumerable<Person>> InsertedSeen, UpdatedSeen;
 
     /// <summary>
-    /// Catches the events of the rows named name; other tests' events may still be queued.
+    /// Catches the events of the rows named name, the insert handler then failing; other tests'
+    /// events may still be queued.
     /// </summary>
     internal static void WatchEvents(string name)
     {
         InsertedSeen = new TaskCompletionSource<IEnumerable<Person>>();
         UpdatedSeen = new TaskCompletionSource<IEnumerable<Person>>();
-        Inserted = (provider, rows) => { if (rows.Any(r => r.Name == name)) InsertedSeen.TrySetResult(rows); };
+        Inserted = (provider, rows) => { if (rows.Any(r => r.Name == name) && InsertedSeen.TrySetResult(rows)) throw new InvalidOperationException("A failing handler stops nothing"); };
         Updated = (provider, rows) => { if (rows.Any(r => r.Name == name)) UpdatedSeen.TrySetResult(rows); };
     }
 }

@@ -1,3 +1,6 @@
+using System.Linq.Expressions;
+using PeachEntityFramework.ContextGenerator.Core.Attributes;
+using PeachEntityFramework.Core;
 using PeachEntityFramework.Core.Helpers;
 
 namespace PeachEntityFramework.Tests;
@@ -10,6 +13,13 @@ public class RecordingLog : Log
     {
         Traces.Add((sessionId, transactionName, tag, data));
     }
+}
+
+[DbTable("orders")]
+public class LongOrder
+{
+    [DbColumn("order_id"), PrimaryKey] public long Id { get; set; }
+    [DbColumn("person_id"), ForeignKey("people", "person_id")] public long PersonId { get; set; }
 }
 
 public class WriteTests : DbTest
@@ -123,6 +133,25 @@ public class WriteTests : DbTest
         Db.Tracked.Update(dee);
         Assert.Equal(new[] { "Name" }, dee.GetChanges().Select(c => c.Property));
         Assert.Equal(("Deb", 23), (Db.People.Get(4).Name, Db.People.Get(4).Age));
+        Assert.Single(new ChangeTracker().GetChangedProperties(Db.People.Get(1)), p => p.Name == "Id");
+
+        var ann = new TrackedPerson { Id = 1, Name = "Anne" };
+        ann.Name = "Anne";
+        Db.Tracked.Update(ann);
+        Assert.Equal(("Anne", 30), (Db.People.Get(1).Name, Db.People.Get(1).Age));
+    }
+
+    [Fact]
+    public void WhereClausesWriteNullsStaticsAndProperties()
+    {
+        Expression<Func<Person, bool>> byNick = p => p.Nick == null && p.Name != string.Empty && p.Score != null;
+        Assert.Equal("(((Nick IS NULL) AND (Name <> '')) AND (Score IS NOT NULL))", UpdateHelper.GetWhereClause(byNick));
+        Assert.Equal("(((Nick IS NULL) AND (Name <> '')) AND (Score IS NOT NULL))", UpdateHelper.GetValueAsString(byNick.Body));
+        var person = Expression.Parameter(typeof(Person), "p");
+        var byName = Expression.Lambda<Func<Person, bool>>(Expression.Equal(Expression.Property(person, "Name"), Expression.Property(Expression.Constant(NewPerson("Ann")), "Name")), person);
+        Assert.Equal("(Name = 'Ann')", UpdateHelper.GetWhereClause(byName));
+        Assert.Equal("(Name = 'Ann')", UpdateHelper.GetValueAsString(byName.Body));
+        Assert.Equal("(Name = 'Bob')", UpdateHelper.GetWhereClause<Person>(p => p.Name == "Bob"));
     }
 
     [Fact]
@@ -177,5 +206,6 @@ public class WriteTests : DbTest
         Assert.Equal(DataViolation.MaxLengthViolation, broken["full_name"]);
         Assert.Equal(DataViolation.NullViolation, Db.Validate(new Person())["full_name"]);
         Assert.Equal("PersonId cannot be empty", Db.Orders.Validate(new Order())["PersonId"]);
+        Assert.Equal("PersonId cannot be empty", new Table<LongOrder>(Db).Validate(new LongOrder())["PersonId"]);
     }
 }

@@ -39,8 +39,16 @@ namespace PeachEntityFramework.Core
             if (field?.GetValue(Provider) is MulticastDelegate action)
             {
                 // DynamicInvoke passes (Provider, inserted entities), so the delegate must take
-                // exactly those two arguments or the call throws on the pool thread.
-                action.DynamicInvoke(Provider, state);
+                // exactly those two arguments; a failing handler is written to the log, as nothing
+                // on the pool thread could catch it.
+                try
+                {
+                    action.DynamicInvoke(Provider, state);
+                }
+                catch (Exception ex)
+                {
+                    Provider.Log?.WriteLine(ex.ToString());
+                }
             }
         }
 
@@ -55,7 +63,14 @@ namespace PeachEntityFramework.Core
             var field = typeof(T).GetField("Updated", BindingFlags.Static | BindingFlags.NonPublic);
             if (field?.GetValue(Provider) is MulticastDelegate action)
             {
-                action.DynamicInvoke(Provider, state);
+                try
+                {
+                    action.DynamicInvoke(Provider, state);
+                }
+                catch (Exception ex)
+                {
+                    Provider.Log?.WriteLine(ex.ToString());
+                }
             }
         }
 
@@ -78,6 +93,7 @@ namespace PeachEntityFramework.Core
 
         public BaseTable(IDBContextProvider provider, Expression expression) : base((QueryProvider)provider, expression)
         {
+            Provider = (DBContextProvider)provider;
         }
 
         /// <summary>
@@ -114,7 +130,7 @@ namespace PeachEntityFramework.Core
             entities = entities.ToArray();
             var inserted = Provider.InsertHelper<T>(IdentityInsert).AddRange(this, entities);
             // The event is queued on the thread pool, so handlers run after this call returns, and
-            // any exception they throw is not seen by the caller.
+            // any exception they throw goes to the log, not to the caller.
             AfterInsert(inserted);
             return inserted;
         }
@@ -280,13 +296,13 @@ namespace PeachEntityFramework.Core
                 {
                     if (memb.PropertyType.IsEnum)
                     {
-                        // Enums are turned into int so that val.Equals(0) below can compare
-                        // against a boxed int. For example, an enum whose value is 0 on a required
-                        // foreign key fails.
+                        // Enums are turned into int so that the zero check below treats them as
+                        // numbers. For example, an enum whose value is 0 on a required foreign key
+                        // fails.
                         val = Convert.ToInt32(val);
                     }
 
-                    if (val.Equals(0) && memb.ForeignKey != null && !memb.IsNullable)
+                    if (IsNumber(val) && Convert.ToDouble(val) == 0 && memb.ForeignKey != null && !memb.IsNullable)
                     {
                         fieldFailures[memb.Name] = memb.Name + " cannot be empty";
                     }
@@ -339,9 +355,9 @@ namespace PeachEntityFramework.Core
 
         public void UpdatePartial(IEnumerable<T> models, string[] properties)
         {
+            // Materialised once, so the event gets the same models that were updated.
+            models = models.ToArray();
             Provider.UpdateHelper<T>().UpdatePartial(models.ToArray(), properties);
-            // The models are enumerated twice, once for the update and once by the event, so a
-            // lazy sequence is evaluated again.
             AfterterUpdated(models);
         }
 

@@ -73,6 +73,8 @@ namespace PeachEntityFramework.Core
                     properties.RemoveAll(x => changed.Contains(x.Name) == false);
             }
 
+            // The key comes first, and only once.
+            properties.Remove(primaryKey);
             if (primaryKey != null)
                 properties.Insert(0, primaryKey);
 

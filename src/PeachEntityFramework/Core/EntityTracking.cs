@@ -59,15 +59,15 @@ namespace PeachEntityFramework.Core
             // A change from null to a value always counts as an update.
             var update = current == null || !current.Equals(updated);
 
-            // The entry is written first and removed again when the values match, so setting a
-            // property back to an equal value clears any change recorded earlier for it.
-            changeTracking[propertyName] = new PropertyChangeArg
-            {
-                Property = propertyName,
-                OldValue = current,
-                NewValue = updated
-            };
-            if(!update ) changeTracking.Remove(propertyName);
+            // Only a real change is recorded, so setting a property to the value it already has
+            // keeps any change recorded earlier for it.
+            if (update)
+                changeTracking[propertyName] = new PropertyChangeArg
+                {
+                    Property = propertyName,
+                    OldValue = current,
+                    NewValue = updated
+                };
             return update;
         }
 
@@ -150,6 +150,11 @@ namespace PeachEntityFramework.Core
                     if (OnFieldChange(cache, local, member.Name))
                     {
                         member.SetValue(this, local, null);
+                    }
+                    else
+                    {
+                        // A value equal to the snapshot is no change, whatever the setters recorded.
+                        changeTracking.Remove(member.Name);
                     }
                     item.changeTracking = changeTracking;
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Linq.Expressions;
+using System.Reflection;
 using PeachEntityFramework.ContextGenerator;
 
 namespace PeachEntityFramework.Core;
@@ -20,6 +21,8 @@ internal sealed class UpdateHelper
 
         var left = HandleNode(leftNode);
         var right = HandleNode(rightNode);
+        // A comparison with NULL is written IS NULL or IS NOT NULL.
+        if (right == "NULL") key = GetNullEqualty(key);
 
         var initString = string.Format("({0} {1} {2})", left, key, right);
 
@@ -31,7 +34,8 @@ internal sealed class UpdateHelper
         if (expression is ConstantExpression)
         {
             var constExp = (ConstantExpression)expression;
-            return string.Format("'{0}'", EscapeSqlValue(constExp));
+            if (constExp.Value == null) return "NULL";
+            return string.Format("'{0}'", EscapeSqlValue(constExp.Value));
         }
 
         if (expression is MemberExpression)
@@ -96,8 +100,9 @@ internal sealed class UpdateHelper
 
             if (type != null)
             {
-                var val = type.GetField(expression.Member.Name)
-                    .GetValue(constantExpression.Value);
+                var val = expression.Member is FieldInfo field
+                    ? field.GetValue(constantExpression.Value)
+                    : ((PropertyInfo)expression.Member).GetValue(constantExpression.Value);
                 if (val is string)
                 {
                     return string.Format("'{0}'", EscapeSqlValue(val));
@@ -127,7 +132,8 @@ internal sealed class UpdateHelper
             }
         }
 
-        if (expression.Expression is MemberExpression)
+        // A static member has no instance expression and is read like a nested one.
+        if (expression.Expression is MemberExpression || expression.Expression == null)
         {
             dynamic result = Expression.Lambda(expression, []).Compile().DynamicInvoke();
             return string.Format("'{0}'", EscapeSqlValue(result));
@@ -204,7 +210,11 @@ internal sealed class UpdateHelper
             str = string.Format("({0} {1} '{2}')", me.Member.Name, key, "{0}");
         }
 
-        if (rightNode is ConstantExpression)
+        if (rightNode is ConstantExpression { Value: null } && leftNode is MemberExpression column)
+        {
+            str = $"({column.Member.Name} {GetNullEqualty(key)} NULL)";
+        }
+        else if (rightNode is ConstantExpression)
         {
             var ce = rightNode as ConstantExpression;
             str = string.Format(str, EscapeSqlValue(ce.Value));
@@ -221,13 +231,15 @@ internal sealed class UpdateHelper
 
                 if (type != null)
                 {
-                    var val = type.GetField(me.Member.Name).GetValue(ce.Value);
+                    var val = me.Member is FieldInfo field
+                        ? field.GetValue(ce.Value)
+                        : ((PropertyInfo)me.Member).GetValue(ce.Value);
 
                     str = string.Format(str, EscapeSqlValue(val));
                 }
             }
 
-            if (me.Expression is MemberExpression)
+            if (me.Expression is MemberExpression || me.Expression == null)
             {
                 var value = Expression.Lambda(me, []).Compile().DynamicInvoke();
 
@@ -264,7 +276,7 @@ internal sealed class UpdateHelper
         {
             if (dExpr.Arguments.Count > 1)
             {
-                return dExpr.Arguments[1];
+                return dExpr.Arguments[0];
             }
 
             return expression;
@@ -314,6 +326,11 @@ internal sealed class UpdateHelper
             default:
                 return "";
         }
+    }
+
+    private static string GetNullEqualty(string key)
+    {
+        return key == "=" ? "IS" : key == "<>" ? "IS NOT" : key;
     }
 
     public static string GetPropertyName<P, T>(Expression<Func<P, T>> expression)

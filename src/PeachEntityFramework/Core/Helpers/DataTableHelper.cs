@@ -30,7 +30,8 @@ namespace PeachEntityFramework.Core.Helpers
                 if (property.Identity != null || property.Collumn.DefaultValue != null)
                     ignoredIdentityKeys.Add(property.Property);
 
-                if (property.PrimaryKey != null && includeIdentity)
+                // Keys join only a list that names columns; an empty list already means all of them.
+                if (property.PrimaryKey != null && includeIdentity && properties.Length > 0)
                 {
                     Array.Resize(ref properties, properties.Length + 1);
                     properties[properties.Length - 1] = property.Name;

@@ -27,9 +27,7 @@ namespace PeachEntityFramework.Core.Helpers
 
         (DataTable, Dictionary<int, T>, List<PropertyInfo>) ToRows(IEnumerable<T> entities)
         {
-            // with the identity written, every column is named so that none is left out
-            var properties = identityInsert ? TableManager.GetMappedProperties<T>().Select(p => p.Name).ToArray() : null;
-            return entities.ToDataTableWithMap(identityInsert, properties);
+            return entities.ToDataTableWithMap(identityInsert);
         }
 
         IEnumerable<DataTableHelper.PeachDataColumn> Columns(DataTable data)
