@@ -356,9 +356,9 @@ namespace PeachEntityFramework.Core
         public void UpdatePartial(IEnumerable<T> models, string[] properties)
         {
             // Materialised once, so the event gets the same models that were updated.
-            models = models.ToArray();
-            Provider.UpdateHelper<T>().UpdatePartial(models.ToArray(), properties);
-            AfterterUpdated(models);
+            var updated = models.ToArray();
+            Provider.UpdateHelper<T>().UpdatePartial(updated, properties);
+            AfterterUpdated(updated);
         }
 
         /// <summary>
