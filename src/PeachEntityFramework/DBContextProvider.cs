@@ -84,15 +84,8 @@ namespace PeachEntityFramework
             // A connection fresh from CreateConnection is normally closed, so this opens it.
             if (connection.State != System.Data.ConnectionState.Open)
             {
-                try
-                {
-                    // Open failures reach the caller as they are, as in WarmUpAsync.
-                    connection.Open();
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                // Open failures reach the caller as they are, as in WarmUpAsync.
+                connection.Open();
             }
 
             return connection;
@@ -187,10 +180,8 @@ namespace PeachEntityFramework
             return ExecuteQueryInternal(commandText, parameters, connection, null);
         }
 
-        System.Data.Common.DbDataReader ExecuteQueryInternal(string commandText, System.Collections.ObjectModel.ReadOnlyCollection<NamedValueExpression> parameters, System.Data.Common.DbConnection dbConnection, System.Data.IsolationLevel? isolationLevel)
+        System.Data.Common.DbDataReader ExecuteQueryInternal(string commandText, System.Collections.ObjectModel.ReadOnlyCollection<NamedValueExpression> parameters, System.Data.Common.DbConnection connection, System.Data.IsolationLevel? isolationLevel)
         {
-            var connection = dbConnection;
-
             // One lock per provider instance serializes building and starting commands; it is
             // released once ExecuteReader returns, so reading the rows happens outside it.
             lock (locker)
@@ -253,7 +244,7 @@ namespace PeachEntityFramework
 
         public override System.Data.Common.DbDataReader ExecuteQuery(string querry)
         {
-            return ExecuteQuery(querry, (System.Data.IsolationLevel?)null);
+            return ExecuteQuery(querry, null);
            
         }
         public System.Data.Common.DbDataReader ExecuteQuery(string querry, System.Data.IsolationLevel? isolationLevel)
@@ -653,7 +644,7 @@ namespace PeachEntityFramework
         {
             Type elementType;
             // find the iqueryable 
-            expression = IsolationLevelExtractor.Extract(expression, out var isolationLevel);
+            expression = IsolationLevelExtractor.Extract(expression, out _);
 
             elementType = (expression as MethodCallExpression)?.Type;
             if(elementType == null)
@@ -687,7 +678,7 @@ namespace PeachEntityFramework
 
         public override QueryText GetQueryText(Expression expression)
         {
-            expression = IsolationLevelExtractor.Extract(expression, out var isolationLevel);
+            expression = IsolationLevelExtractor.Extract(expression, out _);
 
             ProjectionExpression projection = this.Translate(expression);
             return new QueryText { CommandText = QueryFormatter.Format(projection.Source), Parameters = NamedValueGatherer.Gather(projection.Source) };
@@ -700,22 +691,14 @@ namespace PeachEntityFramework
             expression = IsolationLevelExtractor.Extract(expression, out _);
 
             ProjectionExpression projection = Translate(expression);
-            ReadOnlyCollection<NamedValueExpression> parameters = NamedValueGatherer.Gather(projection.Source);
 
-            var columns = parameters.Select(v => v.Name).ToArray();
             // The provider is read back from the root queryable at run time, so the compiled
             // reader calls the provider that owns the query.
             var pConnection = Expression.Convert(Expression.Property(RootQueryableFinder.Find(expression), typeof(IQueryable).GetProperty("Provider")), typeof(DBContextProvider));
             var function = ProjectionBuilder.GetReader(ProjectionBuilder.Build(this, QueryFormatter, projection, pConnection), projection.Aggregator, true);
 
-            // paramValues is computed but not used in this method; the reader is applied directly
-            // to the given reader.
-            var paramValues = parameters.Select(v => v.Value as ConstantExpression).Select(c => c == null ? null : c.Value).ToArray();
-
-            Delegate fn = function.Compile();
-
             // The compiled reader takes the reader and its connection, which it releases when done.
-            return (IEnumerable)((Func<System.Data.Common.DbDataReader, System.Data.Common.DbConnection, System.Data.Common.DbTransaction, ILog, object>)fn)(reader, dbConnection, null, _log);
+            return (IEnumerable)function.Compile()(reader, dbConnection, null, _log);
         }
 
         private object ExecuteInternall(System.Data.Common.DbConnection connection, Expression expression)
@@ -759,7 +742,7 @@ namespace PeachEntityFramework
                 // Non-constant parameter values become null in this path.
                 var paramValues = parameters.Select(v => v.Value as ConstantExpression).Select(c => c == null ? null : c.Value).ToArray();
 
-                Func<System.Data.Common.DbDataReader, System.Data.Common.DbConnection, System.Data.Common.DbTransaction, ILog, object> fnRead = (Func<System.Data.Common.DbDataReader, System.Data.Common.DbConnection, System.Data.Common.DbTransaction, ILog, object>)function.Compile();
+                Func<System.Data.Common.DbDataReader, System.Data.Common.DbConnection, System.Data.Common.DbTransaction, ILog, object> fnRead = function.Compile();
                 // The connection from OpenConnection is passed on; Execute does not close it.
                 return Execute(connection, commandText, columns, paramValues, fnRead, isolationLevel);
             }

@@ -83,7 +83,6 @@ namespace PeachEntityFramework.Core
 
         public bool HasChanges(object updated)
         {
-            var t = updated.GetType();
             if (updated is EntityTracking track)
             {
                 var changed = track.GetChangedProperties();

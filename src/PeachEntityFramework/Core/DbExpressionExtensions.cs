@@ -6,9 +6,9 @@ namespace PeachEntityFramework.Core
     {
         internal static bool IsDbExpression(this ExpressionType et)
         {
-            // Custom database expression node types are numbered from 1000 up, clear of the
-            // built-in ExpressionType values.
-            return (int)et >= 1000;
+            // Custom database expression node types are numbered from DbExpressionType.Table up,
+            // clear of the built-in ExpressionType values.
+            return (int)et >= (int)DbExpressionType.Table;
         }
     }
 

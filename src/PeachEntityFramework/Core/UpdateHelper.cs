@@ -70,14 +70,12 @@ internal sealed class UpdateHelper
 
             if (memberExpression != null)
             {
-                var me = memberExpression;
-
-                if (me.Expression.NodeType == ExpressionType.Parameter &&
+                if (memberExpression.Expression.NodeType == ExpressionType.Parameter &&
                     expression.Method.Name == "Contains")
                 {
                     var str = FromMemberExpression((MemberExpression)expression.Object);
 
-                    str = string.Format("{0} {1} IN ({2})", me.Member.Name,
+                    str = string.Format("{0} {1} IN ({2})", memberExpression.Member.Name,
                         (expressionType == ExpressionType.Not ? "NOT" : ""), str);
 
                     return str;
@@ -159,7 +157,7 @@ internal sealed class UpdateHelper
                 var value = Expression.Lambda(expression, []).Compile().DynamicInvoke();
                 name = string.Format("'{0}'", EscapeSqlValue(value));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -187,7 +185,7 @@ internal sealed class UpdateHelper
 
             return result;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             throw new Exception($"GetObject does not undertand type: {expression.Expression.GetType()} Please fix it");
         }
@@ -248,8 +246,8 @@ internal sealed class UpdateHelper
         }
         else if (rightNode is MethodCallExpression)
         {
-            var value2 = Expression.Lambda(rightNode as MethodCallExpression, []).Compile().DynamicInvoke();
-            str = string.Format(str, EscapeSqlValue(value2));
+            var value = Expression.Lambda(rightNode as MethodCallExpression, []).Compile().DynamicInvoke();
+            str = string.Format(str, EscapeSqlValue(value));
         }
 
         if (str == "")

@@ -16,14 +16,14 @@ public static class TableManager
     /// </summary>
     public static string GetTableName(this Type table)
     {
-        return ((DbEntityAttribute)table.GetCustomAttributes(typeof(DbEntityAttribute), false)
+        return table.GetCustomAttributes(typeof(DbEntityAttribute), false)
             .OfType<DbEntityAttribute>()
-            .First()).Name;
+            .First().Name;
     }
 
     public static string? GetSchemaName(this Type table)
     {
-        var schemaAttribute = (DbSchemaAttribute?)table.GetCustomAttributes(typeof(DbSchemaAttribute), false)
+        var schemaAttribute = table.GetCustomAttributes(typeof(DbSchemaAttribute), false)
             .OfType<DbSchemaAttribute>()
             .FirstOrDefault();
         // Blank or missing schema names yield null, which drops the schema prefix.
