@@ -12,7 +12,7 @@ using PeachEntityFramework.Core.Helpers;
 
 namespace PeachEntityFramework.Core
 {
-    public class BaseTable<T> : Query<T>, IEntity<T>, IView<T>, IQuery<T>
+    public class BaseTable<T> : Query<T>, IEntity<T>
     {
         protected object FieldSetup;
 

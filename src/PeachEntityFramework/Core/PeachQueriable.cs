@@ -9,7 +9,7 @@ namespace PeachEntityFramework.Core
     /// <summary>
     /// Adds write and validation operations on top of the read-only query interfaces.
     /// </summary>
-    public interface IEntity<T> : IView<T>, IQuery<T>, IQueryable<T>, IEnumerable<T>, IQueryable, IOrderedQueryable<T>, IOrderedQueryable, IQuery
+    public interface IEntity<T> : IView<T>
     {
         T Add(T entity);
         IEnumerable<T> AddRange(IEnumerable<T> items);
@@ -26,7 +26,7 @@ namespace PeachEntityFramework.Core
         void Update(IEnumerable<T> items);
     }
 
-    public interface IRepository<T> : IEntity<T>, IView<T>, IQuery<T>, IQueryable<T>, IEnumerable<T>, IQueryable, IOrderedQueryable<T>, IOrderedQueryable, IQuery
+    public interface IRepository<T> : IEntity<T>
     {
         T Get<TPrimaryKey>(TPrimaryKey id);
         /// <summary>
