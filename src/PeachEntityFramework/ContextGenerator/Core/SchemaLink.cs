@@ -17,18 +17,18 @@ public class SchemaLink
         TABLE_SCHEMA = schema.TABLE_SCHEMA;
 
         // Strip the key column name, so column "ParentId" with key "Id" leaves "Parent".
-        var exNamnde = field.COLUMN_NAME;
+        var prefix = field.COLUMN_NAME;
         if (schema.PRIMARY_KEY is not null)
         {
-            exNamnde = exNamnde.Replace(schema.PRIMARY_KEY.COLUMN_NAME, "");
+            prefix = prefix.Replace(schema.PRIMARY_KEY.COLUMN_NAME, "");
         }
 
         #region قواعد التسمية لخصائص التنقل
         // Empty when the column name holds only the key name; then only the plural class name is
         // used.
-        if (exNamnde != "")
+        if (prefix != "")
         {
-            PROPERTY_NAME = exNamnde + schema.CLASS_NAME.Pluralize().Replace(exNamnde, "");
+            PROPERTY_NAME = prefix + schema.CLASS_NAME.Pluralize().Replace(prefix, "");
         }
         else
         {

@@ -21,11 +21,11 @@ namespace PeachEntityFramework.Core.Helpers
             properties ??= new string[] { };
             var table = new DataTable();
 
-            var Info = TableManager.EntityTypeInfo<T>();
+            var typeInfo = TableManager.EntityTypeInfo<T>();
 
             var ignoredIdentityKeys = new List<PropertyInfo>();
 
-            foreach (var property in Info.PropertyInformation)
+            foreach (var property in typeInfo.PropertyInformation)
             {
                 if (property.Identity != null || property.Collumn.DefaultValue != null)
                     ignoredIdentityKeys.Add(property.Property);
@@ -40,7 +40,7 @@ namespace PeachEntityFramework.Core.Helpers
 
             table.Columns.Add("RowID", typeof(int));
 
-            foreach (var info in Info.PropertyInformation)
+            foreach (var info in typeInfo.PropertyInformation)
             {
                 // An empty or missing property list means every property becomes a column.
                 // Identity properties are always included, whatever the list holds.
@@ -87,7 +87,7 @@ namespace PeachEntityFramework.Core.Helpers
 
                 try
                 {
-                    foreach (var info in Info.PropertyInformation)
+                    foreach (var info in typeInfo.PropertyInformation)
                     {
 
                         // A null item is only caught inside the loop. If the type has no mapped
@@ -161,13 +161,13 @@ namespace PeachEntityFramework.Core.Helpers
                                     continue;
                                 }
 
-                                string? v0 = value as string;
+                                string? text = value as string;
 
-                                if (v0 != null)
+                                if (text != null)
                                 {
                                     row[columnName] = value;
 
-                                    if (info.IsNullable && v0 == null)
+                                    if (info.IsNullable && text == null)
                                         row[columnName] = DBNull.Value;
 
                                     continue;
@@ -251,20 +251,20 @@ namespace PeachEntityFramework.Core.Helpers
                 c.DataType = columnType;
             }
 
-            int s = 0;
+            int rowIndex = 0;
             foreach (T it in items)
             {
-                s++;
+                rowIndex++;
                 DataRow row = tb.NewRow();
 
-                row["RowID"] = s;
+                row["RowID"] = rowIndex;
 
                 foreach (var info in propertyInfos)
                 {
-                    var v0 = info.GetValue(it, null);
+                    var value = info.GetValue(it, null);
 
-                    if (v0 != null)
-                        row[info.Name] = v0;
+                    if (value != null)
+                        row[info.Name] = value;
                 }
 
                 tb.Rows.Add(row);

@@ -36,14 +36,14 @@ namespace Peach.Entity.Framework.Core.Core.Helpers
             return Property.GetValue(obj);
         }
 
-        public void SetValue<T>(T t, object? value1)
+        public void SetValue<T>(T t, object? value)
         {
             // Rejects a null target up front rather than leaving it to reflection.
             if (t is null)
             {
                 throw new ArgumentNullException(nameof(t));
             }
-            Property.SetValue(t, value1);
+            Property.SetValue(t, value);
         }
     }
 
